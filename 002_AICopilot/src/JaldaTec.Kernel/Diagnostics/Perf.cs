@@ -233,5 +233,5 @@ public static class Perf
 
 	/// <summary>Drops the common namespace prefix of a source.</summary>
 	private static string Short(string source) =>
-		source.StartsWith("JaldaTec.", StringComparison.Ordinal) ? source.Substring(7) : source;
+		source.StartsWith("JaldaTec.", StringComparison.Ordinal) ? source.Substring(9) : source;
 }
