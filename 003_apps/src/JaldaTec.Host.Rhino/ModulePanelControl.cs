@@ -1178,7 +1178,7 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
 
             ModuleLoader.ModulePanel? built = null;
             string? tabName;
-            if (MarketSession.Client.TryPanelBuilt(module, ref built))
+            if (MarketSession.Client.TryPanelBuilt(module, out built))
             {
                 if (built == null) continue;
                 tabName = built.TabName;

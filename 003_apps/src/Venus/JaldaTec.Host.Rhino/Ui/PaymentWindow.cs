@@ -284,7 +284,7 @@ public partial class PaymentWindow : Window
             // content all belong to the same order.
             PaymentInfo pay = await _client.CreatePaymentAsync(
                 _email, _item.Id, _tier.Amount, "JaldaTec " + _item.Id, _tier.DurationDays,
-                _cts.Token, promo: check.Code, previousOrder: _orderCode);
+                _cts.Token, promoCode: check.Code, cancelOrderCode: _orderCode);
 
             _appliedPromo = check.Code;
             Bind(pay);

@@ -4,9 +4,6 @@ using System.Linq;
 
 namespace JaldaTec.Fab;
 
-/// <summary>Ngôn ngữ đang dùng. Mặc định tiếng Việt.</summary>
-public enum FabLanguage { Vi, En, Ja }
-
 /// <summary>Tra chuỗi theo ngôn ngữ đang dùng; thiếu bản tiếng Nhật thì dùng bản tiếng Anh.</summary>
 public static class FabLang
 {
