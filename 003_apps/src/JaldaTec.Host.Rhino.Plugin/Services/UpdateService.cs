@@ -42,7 +42,7 @@ internal static class UpdateService
     {
         try
         {
-            var url = "https://yak.rhino3d.com/versions/" + Uri.EscapeDataString("jaldatec");
+            var url = "https://yak.rhino3d.com/versions/" + Uri.EscapeDataString(JaldaTecConfig.YakPackageName);
             var body = await Http.GetStringAsync(url).ConfigureAwait(false);
             var found = new List<string>();
             using (var doc = JsonDocument.Parse(body)) CollectVersionStrings(doc.RootElement, found, 0);
