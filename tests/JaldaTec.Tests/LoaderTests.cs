@@ -43,12 +43,14 @@ public class LoaderTests
     }
 
     [Fact]
-    public void CommandRunsById() => Assert.Equal("2 commands on Test", RunCommand("count").Message);
+    public void CommandRunsById() => Assert.Equal("count on Test", RunCommand("count").Message);
 
     [Fact]
     public void UnknownOrThrowingCommandFails()
     {
-        Assert.False(RunCommand("nope").Success);
+        var unknown = RunCommand("nope");
+        Assert.False(unknown.Success);
+        Assert.Contains("nope", unknown.Message);
         var thrown = RunCommand("boom");
         Assert.False(thrown.Success);
         Assert.Contains("boom", thrown.Message);

@@ -36,12 +36,9 @@ public sealed class SampleTool : IMultiCommandModule, IPanelModule
 
     public ModuleResult Run(IModuleContext context) => RunCommand("count", context);
 
-    public ModuleResult RunCommand(string commandId, IModuleContext context) => commandId switch
-    {
-        "count" => ModuleResult.Ok("2 commands on " + context.Platform),
-        "boom" => throw new InvalidOperationException("boom"),
-        _ => ModuleResult.Fail("unknown command " + commandId),
-    };
+    // Answers any id but "boom": refusing ids the module does not list is the loader's job.
+    public ModuleResult RunCommand(string commandId, IModuleContext context) =>
+        commandId == "boom" ? throw new InvalidOperationException("boom") : ModuleResult.Ok(commandId + " on " + context.Platform);
 
     public object? CreatePanel(IModuleContext context) => "Panel on " + context.Platform;
 }
