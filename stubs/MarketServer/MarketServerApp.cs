@@ -268,6 +268,7 @@ public static partial class MarketServerApp
             perpetualEnabled = perpetual, pricePerpetual, pricePerpetualBefore = perpetualBefore,
             author = m.TextOrNull("author"), publisher = m.TextOrNull("publisher"), sellerName = seller?.DisplayName,
             effectiveEmail = m.TextOrNull("supportEmail") ?? (contact?.Contains('@') == true ? contact : seller?.Email),
+            supportEmail = m.TextOrNull("supportEmail"), contact,
             supportPhone = m.TextOrNull("supportPhone"), website = m.TextOrNull("website"),
             requirements = m.TextOrNull("requirements"), usage = m.TextOrNull("usage"), limitations = m.TextOrNull("limitations"),
             documentTypes = m.Text("documentTypes"), supportedDocuments = DocumentScope(m.Text("documentTypes")),

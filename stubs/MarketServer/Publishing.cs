@@ -258,11 +258,11 @@ public static partial class MarketServerApp
             .Where(o => o.PaidAt != null && s.Modules.TryGetValue(MarketState.Key(o.ProductId, o.ModuleId), out var m)
                         && m.OwnerSellerId == seller.SellerId)
             .Select(o => new Sale(o.OrderCode, o.PaidAt!.Value.UtcDateTime, s.Modules[MarketState.Key(o.ProductId, o.ModuleId)].Name,
-                                  o.DurationDays == 0 ? "Vĩnh viễn" : o.DurationDays == 365 ? "Theo năm" : o.DurationDays + " ngày",
+                                  o.DurationDays, o.DurationDays == 0 ? "Vĩnh viễn" : o.DurationDays == 365 ? "Theo năm" : o.DurationDays + " ngày",
                                   o.Amount, o.Amount * (100 - MarketState.OwnerSharePercent) / 100, false, "Chưa chuyển"))
             .OrderByDescending(x => x.SoldAt).ToList();
 
-    private sealed record Sale(long OrderCode, DateTime SoldAt, string ModuleName, string TierText,
+    private sealed record Sale(long OrderCode, DateTime SoldAt, string ModuleName, int DurationDays, string TierText,
                                long AmountVnd, long SellerCutVnd, bool Settled, string SettledText);
 
     private static Seller? SellerOf(HttpRequest req, MarketState s)
