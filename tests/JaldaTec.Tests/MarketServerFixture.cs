@@ -33,8 +33,10 @@ public sealed class MarketServerFixture : IAsyncLifetime
     }
 
     /// <summary>A client of a product of its own, so catalogues and caches of tests stay apart.</summary>
-    public MarketClient Client(bool admin = false, string machine = Machine) =>
-        new(Url, "p-" + Guid.NewGuid().ToString("N")[..12], machine) { AdminPassword = admin ? AdminPassword : "" };
+    public MarketClient Client(bool admin = false, string machine = Machine, string? product = null) =>
+        new(Url, product ?? NewId("p"), machine) { AdminPassword = admin ? AdminPassword : "" };
+
+    public static string NewId(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..12];
 
     /// <summary>Publishes the sample DLL as the author window does: paid, yearly and perpetual tiers, Model + Layout.</summary>
     public static Task<string> PublishAsync(MarketClient client, string moduleId) => client.UploadModuleAsync(new UploadModuleRequest
