@@ -16,7 +16,14 @@ public static class PlugInHost
         ArgumentNullException.ThrowIfNull(plugIn);
         foreach (var command in commands ?? Enumerable.Empty<Command>()) Command.Register(command, plugIn);
         errorMessage = "";
-        var result = plugIn.CallOnLoad(ref errorMessage);
+        LoadReturnCode result;
+        // Rhino reports a plug-in whose OnLoad throws as a failed load.
+        try { result = plugIn.CallOnLoad(ref errorMessage); }
+        catch (Exception ex)
+        {
+            errorMessage = ex.Message;
+            result = LoadReturnCode.ErrorShowDialog;
+        }
         if (result != LoadReturnCode.Success) Command.Unregister(plugIn);
         return result;
     }
