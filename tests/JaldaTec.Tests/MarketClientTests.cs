@@ -40,7 +40,8 @@ public class MarketClientTests(MarketServerFixture server)
     {
         var admin = await PublishedAsync();
         await admin.UpdateModuleAsync("counter", new { description = "Counts faster.", priceYear = 120_000 });
-        Assert.Equal(("Counts faster.", 120_000), ((await admin.GetMarketAsync())[0].Description, (await admin.GetMarketAsync())[0].PriceYear));
+        var updated = (await admin.GetMarketAsync())[0];
+        Assert.Equal(("Counts faster.", 120_000), (updated.Description, updated.PriceYear));
         await admin.DeleteModuleAsync("counter");
         Assert.True((await admin.GetMarketAsync())[0].Discontinued);
         await admin.RestoreModuleAsync("counter");
@@ -197,7 +198,8 @@ public class MarketClientTests(MarketServerFixture server)
         var session = await client.SellerLoginAsync(await RegisteredSellerAsync(client), "first-pass");
         Assert.Equal(session.Token, client.SellerToken);
         await MarketServerFixture.PublishAsync(client, "counter");
-        Assert.Equal(("counter", "1.0.0"), (Assert.Single(await client.GetSellerModulesAsync()).ModuleId, (await client.GetSellerModulesAsync())[0].Version));
+        var mine = Assert.Single(await client.GetSellerModulesAsync());
+        Assert.Equal(("counter", "1.0.0"), (mine.ModuleId, mine.Version));
         Assert.Equal("Seller One", (await client.GetMarketAsync())[0].SellerName);
         Assert.Empty((await client.GetSellerSalesAsync()).Sales);
 
