@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace JaldaTec.Host.Rhino;
 
@@ -8,6 +9,7 @@ public sealed class PanelLayout
 {
     public List<LayoutTab> Tabs { get; set; } = new();
     /// <summary>Tên module → tên tab giao diện riêng người dùng đã đổi.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)] // đọc file vẫn giữ so sánh không phân biệt hoa thường
     public Dictionary<string, string> PanelTabNames { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> Hidden { get; set; } = new();
     public List<string> GroupedByCommand { get; set; } = new();
