@@ -1,0 +1,32 @@
+using System.Reflection;
+using JaldaTec.Host.Rhino;
+using JaldaTec.Market;
+using Xunit;
+
+namespace JaldaTec.Tests;
+
+// MarketSession.Client is made once per process from XTOOL_LICENSE_SERVER_URL: this is the only test that touches it.
+[Collection(MarketCollection.Name)]
+public class MarketSessionTests(MarketServerFixture server)
+{
+    [Fact]
+    public async Task RefusedLicenceGivesTheCacheOrNothingWithAReason()
+    {
+        var old = Environment.GetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL");
+        Environment.SetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL", server.Url);
+        var client = MarketSession.Client;
+        Environment.SetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL", old);
+        try
+        {
+            Assert.Empty(await MarketSession.RefreshModulesAsync());
+            Assert.Equal("Chưa có cache module — cần kết nối mạng lần đầu.", client.LastStatus);
+
+            var machine = (string)typeof(MarketSession).GetMethod("MachineId", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
+            client.Cache.Save(new ModuleCacheState { LastOnlineCheckUtc = DateTime.UtcNow.AddHours(-1), Modules = [new CachedModule { Name = "Cached" }] }, machine);
+            Assert.Equal(["Cached"], (await MarketSession.RefreshModulesAsync()).Select(m => m.Name));
+            Assert.StartsWith("Chạy offline (còn 7 ngày).", client.LastStatus);
+            Assert.Contains("modules failed: 403", client.LastStatus);
+        }
+        finally { client.Cache.Clear(); }
+    }
+}
