@@ -36,6 +36,15 @@ public sealed class MarketServerFixture : IAsyncLifetime
     public MarketClient Client(bool admin = false, string machine = Machine, string? product = null) =>
         new(Url, product ?? NewId("p"), machine) { AdminPassword = admin ? AdminPassword : "" };
 
+    /// <summary>MarketSession.Client, made once per process from XTOOL_LICENSE_SERVER_URL: pointed at this server.</summary>
+    public MarketClient SessionClient()
+    {
+        var old = Environment.GetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL");
+        Environment.SetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL", Url);
+        try { return JaldaTec.Host.Rhino.MarketSession.Client; }
+        finally { Environment.SetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL", old); }
+    }
+
     public static string NewId(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..12];
 
     /// <summary>Publishes the sample DLL as the author window does: paid, yearly and perpetual tiers, Model + Layout.</summary>

@@ -5,17 +5,13 @@ using Xunit;
 
 namespace JaldaTec.Tests;
 
-// MarketSession.Client is made once per process from XTOOL_LICENSE_SERVER_URL: this is the only test that touches it.
 [Collection(MarketCollection.Name)]
 public class MarketSessionTests(MarketServerFixture server)
 {
     [Fact]
     public async Task RefusedLicenceGivesTheCacheOrNothingWithAReason()
     {
-        var old = Environment.GetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL");
-        Environment.SetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL", server.Url);
-        var client = MarketSession.Client;
-        Environment.SetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL", old);
+        var client = server.SessionClient();
         try
         {
             Assert.Empty(await MarketSession.RefreshModulesAsync());
