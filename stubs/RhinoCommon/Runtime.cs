@@ -8,8 +8,8 @@ namespace Rhino.Runtime;
 public static class PlugInHost
 {
     /// <summary>
-    /// Registers the plug-in's commands, then calls its OnLoad as Rhino does and returns the result.
-    /// When OnLoad does not succeed, the commands are removed again.
+    /// Registers the plug-in's commands (they are created with the plug-in), then calls its OnLoad as
+    /// Rhino does and returns the result; a failed load is reported, the commands stay.
     /// </summary>
     public static LoadReturnCode LoadPlugIn(PlugIn plugIn, IEnumerable<Command> commands, out string errorMessage)
     {
@@ -24,7 +24,6 @@ public static class PlugInHost
             errorMessage = ex.Message;
             result = LoadReturnCode.ErrorShowDialog;
         }
-        if (result != LoadReturnCode.Success) Command.Unregister(plugIn);
         return result;
     }
 

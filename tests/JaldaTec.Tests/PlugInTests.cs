@@ -11,14 +11,12 @@ using Xunit;
 namespace JaldaTec.Tests;
 
 /// <summary>
-/// The plug-in's commands as Rhino runs them after a load, through the stand-in. (On Linux the load
-/// itself stops at the WPF panel, so a plain plug-in carries the commands here.)
+/// The plug-in's commands as Rhino runs them after the load, through the stand-in. (On Linux the load
+/// itself stops at the WPF panel; the commands are there all the same.)
 /// </summary>
 [Collection(MarketCollection.Name)]
-public class PlugInTests : IDisposable
+public class PlugInTests
 {
-    private sealed class HostPlugIn : PlugIn { }
-
     private static readonly string Missing = Path.Combine(Path.GetTempPath(), "jaldatec-no-such-folder");
     private static readonly Lazy<string> DevOutput = new(() =>
     {
@@ -27,16 +25,15 @@ public class PlugInTests : IDisposable
         finally { Environment.SetEnvironmentVariable(ModuleCommands.DevModulesVariable, null); }
     });
 
-    private readonly HostPlugIn _plugIn = new();
+    private static readonly Lazy<LoadReturnCode> Load = new(() =>
+        PlugInHost.LoadPlugIn(new JaldaTecPlugIn(), new Command[] { new RIRunCommand(), new JaldaTecCommand() }, out _));
 
     public PlugInTests(MarketServerFixture server)
     {
         server.SessionClient();
         _ = DevOutput.Value;
-        PlugInHost.LoadPlugIn(_plugIn, new Command[] { new RIRunCommand(), new JaldaTecCommand() }, out _);
+        Assert.Equal(LoadReturnCode.ErrorShowDialog, Load.Value);
     }
-
-    public void Dispose() => PlugInHost.Shutdown(_plugIn);
 
     private static (string Output, Result? Result) Capture(Action action)
     {
