@@ -32,6 +32,4 @@ public static class CommandAliasList
     }
 
     public static bool Delete(string alias) { lock (Gate) return Aliases.Remove(alias ?? ""); }
-
-    public static void Clear() { lock (Gate) Aliases.Clear(); }
 }

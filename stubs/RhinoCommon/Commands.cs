@@ -3,7 +3,7 @@ using Rhino.PlugIns;
 
 namespace Rhino.Commands;
 
-public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4 }
+public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
 
 public enum RunMode { Interactive = 0, Scripted = 1 }
 
@@ -61,15 +61,12 @@ public abstract class Command
             RhinoApp.WriteLine($"Unhandled exception in command {EnglishName}: {ex}");
             result = Result.Failure;
         }
-        EndCommand?.Invoke(null, new CommandEventArgs(this, doc, result));
+        EndCommand?.Invoke(null, new CommandEventArgs(result));
         return result;
     }
 }
 
-public sealed class CommandEventArgs(Command command, RhinoDoc document, Result result) : EventArgs
+public sealed class CommandEventArgs(Result result) : EventArgs
 {
-    public Guid CommandId { get; } = command.Id;
-    public string CommandEnglishName { get; } = command.EnglishName;
-    public RhinoDoc Document { get; } = document;
     public Result CommandResult { get; } = result;
 }

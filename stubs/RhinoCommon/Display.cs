@@ -9,5 +9,4 @@ public class RhinoView
 /// <summary>A layout (page) view.</summary>
 public class RhinoPageView : RhinoView
 {
-    public string PageName { get; set; } = "Page 1";
 }

@@ -44,16 +44,12 @@ namespace Rhino.DocObjects
 
         /// <summary>1 when selected, else 0 (there are no sub-objects here).</summary>
         public int IsSelected(bool checkSubObjects) => _selected ? 1 : 0;
-
-        internal void ClearSelection() => _selected = false;
     }
 
     /// <summary>Attributes of an object; here only its user strings (key → value).</summary>
     public class ObjectAttributes
     {
         private readonly Dictionary<string, string> _strings = new(StringComparer.Ordinal);
-
-        public int UserStringCount => _strings.Count;
 
         /// <summary>Sets a user string; a null or empty value deletes the key. False for an empty key.</summary>
         public bool SetUserString(string key, string? value)
@@ -65,8 +61,6 @@ namespace Rhino.DocObjects
         }
 
         public string? GetUserString(string key) => key is not null && _strings.TryGetValue(key, out var v) ? v : null;
-
-        public bool DeleteUserString(string key) => key is not null && _strings.Remove(key);
     }
 
     /// <summary>Reference to a document object.</summary>
@@ -76,22 +70,15 @@ namespace Rhino.DocObjects
 
         public ObjRef(RhinoObject rhinoObject) => _object = rhinoObject ?? throw new ArgumentNullException(nameof(rhinoObject));
 
-        public Guid ObjectId => _object.Id;
-
         public RhinoObject? Object() => _object;
     }
 
-    public class RhinoObjectSelectionEventArgs(RhinoDoc document, bool selected, RhinoObject[] objects) : EventArgs
+    public class RhinoObjectSelectionEventArgs : EventArgs
     {
-        public RhinoDoc Document { get; } = document;
-        public bool Selected { get; } = selected;
-        public RhinoObject[] RhinoObjects { get; } = objects;
     }
 
-    public class RhinoDeselectAllObjectsEventArgs(RhinoDoc document, int objectCount) : EventArgs
+    public class RhinoDeselectAllObjectsEventArgs : EventArgs
     {
-        public RhinoDoc Document { get; } = document;
-        public int ObjectCount { get; } = objectCount;
     }
 }
 
@@ -105,8 +92,6 @@ namespace Rhino.DocObjects.Tables
 
         internal ObjectTable(RhinoDoc doc) => _doc = doc;
 
-        public int Count => _objects.Count;
-
         /// <summary>Adds the object to this document and returns its id.</summary>
         public Guid Add(RhinoObject rhinoObject)
         {
@@ -117,30 +102,9 @@ namespace Rhino.DocObjects.Tables
             return rhinoObject.Id;
         }
 
-        public RhinoObject? FindId(Guid id) => _objects.FirstOrDefault(o => o.Id == id);
-
-        /// <summary>Removes the object (deselecting it first); false when it is not in this document.</summary>
-        public bool Delete(RhinoObject rhinoObject, bool quiet)
-        {
-            if (rhinoObject is null || !ReferenceEquals(rhinoObject.Document, _doc)) return false;
-            rhinoObject.Select(false);
-            _objects.Remove(rhinoObject);
-            rhinoObject.Document = null;
-            return true;
-        }
-
         /// <summary>The selected objects; lights only when asked. There are no grips here.</summary>
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
             _objects.Where(o => o.IsSelected(false) != 0 && (includeLights || o.ObjectType != ObjectType.Light)).ToList();
-
-        /// <summary>Deselects everything; returns how many were selected.</summary>
-        public int UnselectAll()
-        {
-            var count = 0;
-            foreach (var o in _objects.Where(o => o.IsSelected(false) != 0)) { o.ClearSelection(); count++; }
-            _doc.OnDeselectAll(count);
-            return count;
-        }
 
         public IEnumerator<RhinoObject> GetEnumerator() => _objects.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -5,7 +5,7 @@ using Rhino.DocObjects;
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Object = 12, String = 13 }
+    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Object = 12 }
 
     public static class RhinoGet
     {
@@ -43,8 +43,8 @@ namespace Rhino.Input
 namespace Rhino.Input.Custom
 {
     /// <summary>
-    /// Picks objects without interaction: the object ids given as the script's next words, else
-    /// every object of the active document that matches <see cref="GeometryFilter"/> (all when None).
+    /// Picks objects without interaction: every object of the active document that matches
+    /// <see cref="GeometryFilter"/> (all when None).
     /// </summary>
     public class GetObject
     {
@@ -61,18 +61,8 @@ namespace Rhino.Input.Custom
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)
         {
             var doc = RhinoDoc.ActiveDoc;
-            var found = new List<RhinoObject>();
-            if (doc is not null)
-            {
-                var named = new List<RhinoObject>();
-                while (CommandLine.TryPeek(out var word) && Guid.TryParse(word, out var id) && doc.Objects.FindId(id) is { } obj)
-                {
-                    CommandLine.TryTake(out _);
-                    named.Add(obj);
-                }
-                found = (named.Count > 0 ? named : doc.Objects.ToList()).Where(Matches).Distinct().ToList();
-                if (maximumNumber > 0 && found.Count > maximumNumber) found = found.Take(maximumNumber).ToList();
-            }
+            var found = doc?.Objects.Where(Matches).ToList() ?? new List<RhinoObject>();
+            if (maximumNumber > 0 && found.Count > maximumNumber) found = found.Take(maximumNumber).ToList();
             RhinoApp.WriteLine($"{_prompt}: {found.Count} object(s)");
             if (found.Count < Math.Max(minimumNumber, 1))
             {

@@ -1,9 +1,9 @@
 // Plain stand-in for Rhino's API (RhinoCommon), not Rhino: the plug-in base class.
 namespace Rhino.PlugIns;
 
-public enum PlugInLoadTime { WhenNeeded = 0, AtStartup = 1, WhenNeededIgnoreDockingBars = 2 }
+public enum PlugInLoadTime { WhenNeeded = 0, AtStartup = 1 }
 
-public enum LoadReturnCode { ErrorNoDialog = -1, ErrorShowDialog = 0, Success = 1 }
+public enum LoadReturnCode { ErrorShowDialog = 0, Success = 1 }
 
 /// <summary>Base of a plug-in; <see cref="Runtime.PlugInHost"/> loads and shuts it down.</summary>
 public abstract class PlugIn

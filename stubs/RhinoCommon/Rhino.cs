@@ -80,12 +80,6 @@ internal static class CommandLine
         return true;
     }
 
-    internal static bool TryPeek(out string word)
-    {
-        word = _pending?.First?.Value ?? "";
-        return _pending is { Count: > 0 };
-    }
-
     internal static void PushFront(List<string> words)
     {
         _pending ??= new LinkedList<string>();
@@ -151,9 +145,7 @@ public sealed class RhinoDoc
     public ViewTable Views { get; }
 
     internal void OnSelectionChanged(RhinoObject[] objects, bool selected) =>
-        (selected ? SelectObjects : DeselectObjects)?.Invoke(null, new RhinoObjectSelectionEventArgs(this, selected, objects));
-
-    internal void OnDeselectAll(int count) => DeselectAllObjects?.Invoke(null, new RhinoDeselectAllObjectsEventArgs(this, count));
+        (selected ? SelectObjects : DeselectObjects)?.Invoke(null, new RhinoObjectSelectionEventArgs());
 }
 
 public class DocumentEventArgs(RhinoDoc document) : EventArgs

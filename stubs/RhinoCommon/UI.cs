@@ -28,10 +28,6 @@ namespace Rhino.UI
         public static void OpenPanel(Guid panelId) { lock (Gate) if (Registered.ContainsKey(panelId)) Open.Add(panelId); }
 
         public static void ClosePanel(Guid panelId) { lock (Gate) Open.Remove(panelId); }
-
-        public static Guid[] GetOpenPanelIds() { lock (Gate) return Open.ToArray(); }
-
-        public static RegisteredPanel[] GetRegisteredPanels() { lock (Gate) return Registered.Values.ToArray(); }
     }
 }
 

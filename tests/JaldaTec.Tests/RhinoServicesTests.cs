@@ -71,7 +71,6 @@ public class RhinoServicesTests : IDisposable
         Assert.Equal(("P-01", "P-01"), (data.Read(attributes, "part"), attributes.GetUserString("part")));
         data.Remove(attributes, "part");
         Assert.Null(data.Read(attributes, "part"));
-        Assert.Equal(0, attributes.UserStringCount);
         Assert.Null(data.Read("not attributes", "part"));
     }
 }
