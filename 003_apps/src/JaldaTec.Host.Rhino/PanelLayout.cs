@@ -77,7 +77,7 @@ public class JsonFileStore<T> where T : class
     public string Path { get; }
 
     public static string DefaultPath(string fileName) => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JaldaTec", fileName);
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "JaldaTec", fileName);
 
     public T? Load()
     {

@@ -13,7 +13,7 @@ namespace JaldaTec.Loader
         private static readonly object Gate = new object();
 
         public static string LogDirectory => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JaldaTec", "logs");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "JaldaTec", "logs");
 
         public static string LogFile => Path.Combine(LogDirectory,
             "jaldatec-" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".log");
