@@ -36,22 +36,15 @@ public class HostTextTests
         Assert.Equal(fab, FabLang.Current);
     }
 
-    // One string of each part: the host, the loader and the market (their UiText.L is routed to HostText.L by OnLoad).
-    [Theory]
-    [InlineData("Chưa có module nào — mở Cửa hàng để bắt đầu.", "No modules yet — open the Store to get started.")]
-    [InlineData("Module lỗi: ", "Module error: ")]
-    [InlineData("Chưa có cache module — cần kết nối mạng lần đầu.", "No module cache yet — a network connection is needed the first time.")]
-    public void EnglishEntryOfEachPart(string vi, string en)
-    {
-        using var _ = new UiCulture("en-US");
-        Assert.Equal(en, HostText.L(vi));
-    }
-
     [Theory]
     [InlineData("vi-VN", "Xong", "Xong")]
     [InlineData("en-US", "Xong", "Done")]
     [InlineData("ja-JP", "Xong", "完了")]
     [InlineData("ja-JP", "Chuỗi chưa dịch", "Chuỗi chưa dịch")]
+    // One string of each part: the host, the loader and the market (their UiText.L is routed to HostText.L by OnLoad).
+    [InlineData("en-US", "Chưa có module nào — mở Cửa hàng để bắt đầu.", "No modules yet — open the Store to get started.")]
+    [InlineData("en-US", "Module lỗi: ", "Module error: ")]
+    [InlineData("en-US", "Chưa có cache module — cần kết nối mạng lần đầu.", "No module cache yet — a network connection is needed the first time.")]
     public void TableTranslatesAndUnknownStaysVietnamese(string culture, string vi, string shown)
     {
         using var _ = new UiCulture(culture);
