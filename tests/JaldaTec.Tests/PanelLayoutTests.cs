@@ -87,7 +87,7 @@ public class PanelLayoutTests
         prefs.ToggleFavorite("B");
         foreach (var (key, on) in new[] { ("g1", true), ("g1", true), ("g2", true), ("g2", false) }) prefs.SetCollapsed(key, on);
         Assert.Equal(["g1"], prefs.Collapsed);
-        var store = new PanelPrefsStore(TempFile());
+        var store = new JsonFileStore<PanelPrefs>(TempFile());
         store.Save(prefs);
         var back = store.Load()!;
         Assert.True(back.Compact && back.IsFavorite("b") && back.IsCollapsed("g1"));

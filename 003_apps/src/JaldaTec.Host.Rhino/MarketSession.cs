@@ -16,7 +16,7 @@ public static class MarketSession
 
     public static MarketClient Client => LazyClient.Value;
     public static RhinoContext Context => _context ??= new RhinoContext();
-    public static PanelPrefsStore PrefsStore { get; } = new(PanelPrefsStore.DefaultPath("panel-prefs.json"));
+    public static JsonFileStore<PanelPrefs> PrefsStore { get; } = new(JsonFileStore<PanelPrefs>.DefaultPath("panel-prefs.json"));
     public static PanelPrefs Prefs { get; } = PrefsStore.Load() ?? new PanelPrefs();
     public static LayoutStore Layout { get; } = new(LayoutStore.DefaultPath("panel-layout.json"));
 

@@ -37,8 +37,3 @@ public sealed class PanelPrefs
         if (collapsed) Collapsed.Add(key);
     }
 }
-
-public sealed class PanelPrefsStore : JsonFileStore<PanelPrefs>
-{
-    public PanelPrefsStore(string path) : base(path) { }
-}
