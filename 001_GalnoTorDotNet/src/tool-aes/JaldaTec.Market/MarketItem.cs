@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json.Serialization;
 using JaldaTec.Contracts;
 using JaldaTec.Loader;
@@ -88,13 +89,16 @@ namespace JaldaTec.Market
         public override string ToString()
         {
             var text = string.IsNullOrWhiteSpace(Version) ? "?" : Version.Trim();
-            if (CreatedAt.HasValue) text += "  (" + AsUtc(CreatedAt.Value).ToLocalTime().ToString("dd/MM/yyyy") + ")";
+            if (CreatedAt.HasValue) text += "  (" + LocalDate(CreatedAt.Value) + ")";
             return IsCurrent ? text + " — " + UiText.L("mới nhất") : text;
         }
 
         // Server times without a zone are UTC.
         internal static DateTime AsUtc(DateTime value)
             => value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value;
+
+        // "dd/MM/yyyy" of a server time, in local time.
+        internal static string LocalDate(DateTime value) => AsUtc(value).ToLocalTime().ToString("dd/MM/yyyy");
     }
 
     /// <summary>One purchasable tier picked on the detail page.</summary>
@@ -135,9 +139,7 @@ namespace JaldaTec.Market
         }
 
         /// <summary>Local date of the review, "" when unknown.</summary>
-        public string WhenText => CreatedAt.HasValue
-            ? MarketItemVersion.AsUtc(CreatedAt.Value).ToLocalTime().ToString("dd/MM/yyyy")
-            : "";
+        public string WhenText => CreatedAt.HasValue ? MarketItemVersion.LocalDate(CreatedAt.Value) : "";
     }
 
     /// <summary>Document scope as upload metadata and as text for people.</summary>
@@ -151,9 +153,7 @@ namespace JaldaTec.Market
         /// <summary>"RITOOLDOC:Model,Layout"; "RITOOLDOC:None" for no document.</summary>
         public static string Encode(ModuleDocumentScope scope)
         {
-            var names = new List<string>();
-            foreach (var flag in Flags)
-                if ((scope & flag) != 0) names.Add(flag.ToString());
+            var names = Names(scope).ToList();
             return Prefix + (names.Count == 0 ? nameof(ModuleDocumentScope.None) : string.Join(",", names));
         }
 
@@ -162,11 +162,10 @@ namespace JaldaTec.Market
         {
             if ((scope & ModuleDocumentScope.Any) == 0) return UiText.L("không loại nào");
             if ((scope & ModuleDocumentScope.Any) == ModuleDocumentScope.Any) return UiText.L("mọi loại tài liệu");
-            var names = new List<string>();
-            if ((scope & ModuleDocumentScope.Model) != 0) names.Add(UiText.L("Model"));
-            if ((scope & ModuleDocumentScope.Layout) != 0) names.Add(UiText.L("Layout"));
-            if ((scope & ModuleDocumentScope.Grasshopper) != 0) names.Add(UiText.L("Grasshopper"));
-            return string.Join(", ", names);
+            return string.Join(", ", Names(scope).Select(UiText.L));
         }
+
+        private static IEnumerable<string> Names(ModuleDocumentScope scope) =>
+            Flags.Where(flag => (scope & flag) != 0).Select(flag => flag.ToString());
     }
 }
