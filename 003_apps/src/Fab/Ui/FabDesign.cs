@@ -11,7 +11,7 @@ namespace JaldaTec.Fab.Ui;
 public static class FabDesign
 {
     /// <summary>Kiểu nút của <see cref="PushButton"/>.</summary>
-    public enum ButtonKind { Primary }
+    public enum ButtonKind { Primary, Secondary }
 
     // Một bộ màu dựng một lần, gộp vào Resources của mọi cửa sổ/bảng gọi Attach.
     private static readonly ResourceDictionary Theme = BuildTheme();
@@ -125,20 +125,24 @@ public static class FabDesign
     /// <summary>Nút có icon và chữ.</summary>
     public static FrameworkElement PushButton(string text, Action onClick, ButtonKind kind, string glyph, string? tooltip)
     {
-        // Chỉ có kiểu Primary: nền màu nhấn, chữ trắng.
+        // Primary: nền màu nhấn, chữ trắng; Secondary: nút thường, icon màu chữ phụ.
+        var primary = kind == ButtonKind.Primary;
         var content = new StackPanel { Orientation = Orientation.Horizontal };
-        var icon = Icon(glyph, 13, "RI.OnAccent");
+        var icon = Icon(glyph, primary ? 13 : 12, primary ? "RI.OnAccent" : "RI.TextMuted");
         icon.Margin = new Thickness(0, 0, 6, 0);
         content.Children.Add(icon);
         content.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
         var button = new Button
         {
             Content = content,
-            Padding = new Thickness(14, 6, 14, 6),
-            BorderThickness = new Thickness(0),
+            Padding = primary ? new Thickness(14, 6, 14, 6) : new Thickness(10, 4, 10, 4),
             ToolTip = tooltip,
         };
-        Themed(Themed(button, Control.BackgroundProperty, "RI.Accent"), Control.ForegroundProperty, "RI.OnAccent");
+        if (primary)
+        {
+            button.BorderThickness = new Thickness(0);
+            Themed(Themed(button, Control.BackgroundProperty, "RI.Accent"), Control.ForegroundProperty, "RI.OnAccent");
+        }
         button.Click += (_, _) => onClick();
         return button;
     }

@@ -58,8 +58,8 @@ public sealed class MarketWindow : Window
             Margin = new Thickness(10, 0, 0, 0),
         }, TextBlock.ForegroundProperty, "RI.TextMuted");
         var toolbar = new DockPanel { Margin = new Thickness(10, 10, 10, 0), LastChildFill = true };
-        var refresh = SmallButton("\uE72C", HostText.L("Làm mới"), () => _ = ReloadAsync());
-        var seller = SmallButton("\uE77B", HostText.L("Người bán"), OpenSeller);
+        var refresh = FabDesign.PushButton(HostText.L("Làm mới"), () => _ = ReloadAsync(), FabDesign.ButtonKind.Secondary, "\uE72C", null);
+        var seller = FabDesign.PushButton(HostText.L("Người bán"), OpenSeller, FabDesign.ButtonKind.Secondary, "\uE77B", null);
         seller.Margin = new Thickness(6, 0, 0, 0);
         DockPanel.SetDock(refresh, Dock.Left);
         DockPanel.SetDock(seller, Dock.Right);
@@ -153,18 +153,18 @@ public sealed class MarketWindow : Window
         info.PreviewMouseMove += (_, e) => StartDrag(info, item, e);
 
         var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        buttons.Children.Add(SmallButton("\uE946", HostText.L("Chi tiết"), () => Act(() => OpenDetailsAsync(item), HostText.L("Không mua / dùng thử được module."))));
+        buttons.Children.Add(FabDesign.PushButton(HostText.L("Chi tiết"), () => Act(() => OpenDetailsAsync(item), HostText.L("Không mua / dùng thử được module.")), FabDesign.ButtonKind.Secondary, "\uE946", null));
         if (!item.Licensed && item.IsFree)
             buttons.Children.Add(FabDesign.PushButton(HostText.L("Nhận miễn phí"),
                 () => Act(() => ClaimFreeAsync(item), HostText.L("Không nhận được module.")), FabDesign.ButtonKind.Primary, "\uE896", null));
         if (item.Licensed)
         {
             if (ModulePanelControl.IsOnPanel(item.Name))
-                buttons.Children.Add(SmallButton("\uE74D", HostText.L("Gỡ khỏi bảng"), () =>
+                buttons.Children.Add(FabDesign.PushButton(HostText.L("Gỡ khỏi bảng"), () =>
                 {
                     if (ModulePanelControl.RemoveFromPanel(item.Name, item.ButtonName))
                         _status.Text = string.Format(HostText.L("Đã gỡ '{0}' khỏi bảng."), item.Name);
-                }));
+                }, FabDesign.ButtonKind.Secondary, "\uE74D", null));
             else
                 buttons.Children.Add(FabDesign.PushButton(HostText.L("Thêm vào bảng"),
                     () => Act(() => AddToPanelAsync(item), HostText.L("Không thêm được module vào bảng.")), FabDesign.ButtonKind.Primary, "\uE710", null));
@@ -267,18 +267,6 @@ public sealed class MarketWindow : Window
         if (string.IsNullOrWhiteSpace(email)) return null;
         JaldaTecConfig.BuyerEmail = email;
         return email;
-    }
-
-    private static Button SmallButton(string glyph, string text, Action onClick)
-    {
-        var icon = FabDesign.Icon(glyph, 12, "RI.TextMuted");
-        icon.Margin = new Thickness(0, 0, 6, 0);
-        var content = new StackPanel { Orientation = Orientation.Horizontal };
-        content.Children.Add(icon);
-        content.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
-        var button = new Button { Content = content, Padding = new Thickness(10, 4, 10, 4) };
-        button.Click += (_, _) => onClick();
-        return button;
     }
 
     private void OpenSeller()
