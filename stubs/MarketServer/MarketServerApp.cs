@@ -48,7 +48,7 @@ public static partial class MarketServerApp
         return app;
     }
 
-    /// <summary>The in-memory state of a built server (MarkPaid, DataFolder, OrderCodes).</summary>
+    /// <summary>The in-memory state of a built server (MarkPaid, DataFolder).</summary>
     public static MarketState GetMarketState(this WebApplication app) => app.Services.GetRequiredService<MarketState>();
 
     internal static IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);

@@ -44,9 +44,6 @@ public sealed class MarketState
         }
     }
 
-    /// <summary>Order codes created so far (for tests that did not keep the answer).</summary>
-    public IReadOnlyList<long> OrderCodes { get { lock (Gate) return Orders.Keys.ToList(); } }
-
     internal string BlobFolder(string productId) => Path.Combine(DataFolder, "blobs", productId);
 
     internal static string Key(string productId, string moduleId) => productId + "/" + moduleId;
@@ -103,9 +100,7 @@ internal sealed class Seller
     public required string SellerId { get; init; }
     public required string Email { get; init; }
     public string DisplayName { get; set; } = "";
-    public string Phone { get; set; } = "";
     public string PayoutInfo { get; set; } = "";
-    public bool Enabled { get; set; } = true;
     private byte[] _salt = Array.Empty<byte>();
     private byte[] _hash = Array.Empty<byte>();
 

@@ -153,7 +153,7 @@ public static partial class MarketServerApp
             {
                 if (s.Sellers.ContainsKey(id) || s.Sellers.Values.Any(x => x.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
                     return Error(409, "Mã người bán hoặc email đã được đăng ký.");
-                var seller = new Seller { SellerId = id, Email = email, DisplayName = string.IsNullOrWhiteSpace(b.DisplayName) ? id : b.DisplayName.Trim(), Phone = b.Phone ?? "" };
+                var seller = new Seller { SellerId = id, Email = email, DisplayName = string.IsNullOrWhiteSpace(b.DisplayName) ? id : b.DisplayName.Trim() };
                 seller.SetPassword(b.Password!);
                 s.Sellers[id] = seller;
             }
@@ -166,7 +166,6 @@ public static partial class MarketServerApp
             {
                 if (!s.Sellers.TryGetValue((b.SellerId ?? "").Trim(), out var seller) || !seller.CheckPassword(b.Password))
                     return Error(401, "Sai mã người bán hoặc mật khẩu.");
-                if (!seller.Enabled) return Error(403, "Tài khoản người bán đang bị khoá.");
                 var token = MarketState.NewToken();
                 s.Tokens[token] = seller.SellerId;
                 return Results.Json(new { token, sellerId = seller.SellerId, displayName = seller.DisplayName, ownerSharePercent = MarketState.OwnerSharePercent });
@@ -258,18 +257,16 @@ public static partial class MarketServerApp
             .Where(o => o.PaidAt != null && s.Modules.TryGetValue(MarketState.Key(o.ProductId, o.ModuleId), out var m)
                         && m.OwnerSellerId == seller.SellerId)
             .Select(o => new Sale(o.OrderCode, o.PaidAt!.Value.UtcDateTime, s.Modules[MarketState.Key(o.ProductId, o.ModuleId)].Name,
-                                  o.DurationDays, o.DurationDays == 0 ? "Vĩnh viễn" : o.DurationDays == 365 ? "Theo năm" : o.DurationDays + " ngày",
-                                  o.Amount, o.Amount * (100 - MarketState.OwnerSharePercent) / 100, false, "Chưa chuyển"))
+                                  o.DurationDays, o.Amount, o.Amount * (100 - MarketState.OwnerSharePercent) / 100, false))
             .OrderByDescending(x => x.SoldAt).ToList();
 
-    private sealed record Sale(long OrderCode, DateTime SoldAt, string ModuleName, int DurationDays, string TierText,
-                               long AmountVnd, long SellerCutVnd, bool Settled, string SettledText);
+    private sealed record Sale(long OrderCode, DateTime SoldAt, string ModuleName, int DurationDays,
+                               long AmountVnd, long SellerCutVnd, bool Settled);
 
     private static Seller? SellerOf(HttpRequest req, MarketState s)
     {
         var token = req.Headers["X-Seller-Token"].ToString();
-        return token.Length > 0 && s.Tokens.TryGetValue(token, out var id) && s.Sellers.TryGetValue(id, out var seller)
-               && seller.Enabled ? seller : null;
+        return token.Length > 0 && s.Tokens.TryGetValue(token, out var id) && s.Sellers.TryGetValue(id, out var seller) ? seller : null;
     }
 
     private static IResult WithSeller(HttpRequest req, MarketState s, Func<Seller, IResult> action)
@@ -302,7 +299,7 @@ public static partial class MarketServerApp
         }
     }
 
-    internal sealed record RegisterBody(string? SellerId, string? Email, string? Password, string? DisplayName, string? Phone, string? TurnstileToken);
+    internal sealed record RegisterBody(string? SellerId, string? Email, string? Password, string? DisplayName);
 
     internal sealed record LoginBody(string? SellerId, string? Password);
 
