@@ -1,6 +1,5 @@
 using JaldaTec.Host.Rhino;
 using JaldaTec.Kernel.Diagnostics;
-using Rhino;
 using Rhino.Commands;
 using Rhino.PlugIns;
 using Rhino.Runtime;
@@ -13,15 +12,7 @@ public class PerfReportTests
 {
     private sealed class HostPlugIn : PlugIn { }
 
-    private static string Run(string script)
-    {
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try { RhinoApp.RunScript(script, false); }
-        finally { Console.SetOut(console); }
-        return output.ToString();
-    }
+    private static string Run(string script) => PlugInTests.Run(script).Output;
 
     [Fact]
     public void OnRecordsReportPrintsResetEmptiesOffStops()

@@ -35,7 +35,8 @@ public class PlugInTests
         Assert.Equal(LoadReturnCode.ErrorShowDialog, Load.Value);
     }
 
-    private static (string Output, Result? Result) Capture(Action action)
+    /// <summary>What an action prints, and the result of the last command it ran.</summary>
+    internal static (string Output, Result? Result) Capture(Action action)
     {
         Result? result = null;
         EventHandler<CommandEventArgs> ended = (_, e) => result = e.CommandResult;
@@ -48,7 +49,7 @@ public class PlugInTests
         return (output.ToString(), result);
     }
 
-    private static (string Output, Result? Result) Run(string script) => Capture(() => RhinoApp.RunScript(script, false));
+    internal static (string Output, Result? Result) Run(string script) => Capture(() => RhinoApp.RunScript(script, false));
 
     [Fact]
     public void DevModulesRegisterTheirCommandsAndAliases()
