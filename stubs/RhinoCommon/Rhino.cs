@@ -122,7 +122,8 @@ public sealed class RhinoDoc
 
     public static event EventHandler<RhinoObjectSelectionEventArgs>? SelectObjects;
     public static event EventHandler<RhinoObjectSelectionEventArgs>? DeselectObjects;
-    public static event EventHandler<RhinoDeselectAllObjectsEventArgs>? DeselectAllObjects;
+    /// <summary>Nothing here deselects everything at once, so this never fires.</summary>
+    public static event EventHandler<RhinoDeselectAllObjectsEventArgs>? DeselectAllObjects { add { } remove { } }
     public static event EventHandler<DocumentOpenEventArgs>? EndOpenDocument;
     public static event EventHandler<DocumentEventArgs>? NewDocument;
 
