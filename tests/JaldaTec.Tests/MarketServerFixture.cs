@@ -45,6 +45,10 @@ public sealed class MarketServerFixture : IAsyncLifetime
         finally { Environment.SetEnvironmentVariable("XTOOL_LICENSE_SERVER_URL", old); }
     }
 
+    /// <summary>The machine id MarketSession.Client keeps its cache for.</summary>
+    public static string SessionMachine => (string)typeof(JaldaTec.Host.Rhino.MarketSession)
+        .GetMethod("MachineId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null)!;
+
     public static string NewId(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..12];
 
     /// <summary>Publishes the sample DLL as the author window does: paid, yearly and perpetual tiers, Model + Layout.</summary>

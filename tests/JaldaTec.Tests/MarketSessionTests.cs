@@ -1,4 +1,3 @@
-using System.Reflection;
 using JaldaTec.Host.Rhino;
 using JaldaTec.Market;
 using Xunit;
@@ -17,8 +16,7 @@ public class MarketSessionTests(MarketServerFixture server)
             Assert.Empty(await MarketSession.RefreshModulesAsync());
             Assert.Equal("Chưa có cache module — cần kết nối mạng lần đầu.", client.LastStatus);
 
-            var machine = (string)typeof(MarketSession).GetMethod("MachineId", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
-            client.Cache.Save(new ModuleCacheState { LastOnlineCheckUtc = DateTime.UtcNow.AddHours(-1), Modules = [new CachedModule { Name = "Cached" }] }, machine);
+            client.Cache.Save(new ModuleCacheState { LastOnlineCheckUtc = DateTime.UtcNow.AddHours(-1), Modules = [new CachedModule { Name = "Cached" }] }, MarketServerFixture.SessionMachine);
             Assert.Equal(["Cached"], (await MarketSession.RefreshModulesAsync()).Select(m => m.Name));
             Assert.StartsWith("Chạy offline (còn 7 ngày).", client.LastStatus);
             Assert.Contains("modules failed: 403", client.LastStatus);

@@ -1,5 +1,7 @@
 using JaldaTec.Host.Rhino;
+using JaldaTec.Kernel.Diagnostics;
 using JaldaTec.Loader;
+using JaldaTec.Market;
 using Rhino;
 using Rhino.ApplicationSettings;
 using Rhino.Commands;
@@ -26,7 +28,7 @@ public class PlugInTests
     });
 
     private static readonly Lazy<LoadReturnCode> Load = new(() =>
-        PlugInHost.LoadPlugIn(new JaldaTecPlugIn(), new Command[] { new RIRunCommand(), new JaldaTecCommand() }, out _));
+        PlugInHost.LoadPlugIn(new JaldaTecPlugIn(), new Command[] { new RIRunCommand(), new JaldaTecCommand(), new RIPerfReportCommand() }, out _));
 
     public PlugInTests(MarketServerFixture server)
     {
@@ -78,6 +80,41 @@ public class PlugInTests
         var (output, result) = Run("_RIRun RINoSuchCommand");
         Assert.Contains(string.Format(HostText.L("JaldaTec: không có lệnh module \"{0}\" — module chưa mua / chưa nạp (mở bảng JaldaTec)."), "RINoSuchCommand"), output);
         Assert.Equal(Result.Nothing, result);
+    }
+
+    [Fact]
+    public void ExpiredCachedModuleCommandIsNotFound()
+    {
+        var client = MarketSession.Client;
+        var sha = new string('e', 64);
+        client.Cache.SaveBlob("Expired.aes", new byte[16]);
+        client.Manifests.Save(new ModuleManifest { Sha256 = sha, Language = HostText.Code, CommandName = "RISampleExpired" });
+        var module = new CachedModule { Name = "Expired", File = "Expired.aes", Sha256 = sha, ExpiresAt = DateTime.UtcNow.AddDays(-1) };
+        client.Cache.Save(new ModuleCacheState { LastOnlineCheckUtc = DateTime.UtcNow, Modules = [module] }, MarketServerFixture.SessionMachine);
+        try { Assert.Equal(Result.Nothing, Run("_RIRun RISampleExpired").Result); }
+        finally { client.Cache.Clear(); }
+    }
+
+    [Fact]
+    public void PerfReportKeepsHostTimingWhenAModuleTimesItsRun()
+    {
+        var was = Perf.Enabled;
+        try
+        {
+            Run("_RIPerfReport On");
+            using (Perf.Scope("tests.report")) { }
+            Assert.Equal(Result.Success, Run("_RIRun RISampleHello").Result);
+            var report = Run("_RIPerfReport Report").Output;
+            Assert.Contains("tests.report", report);
+            Assert.Contains("sample.hello", report);
+
+            Run("_RIPerfReport Reset");
+            Assert.DoesNotContain("tests.report", Run("_RIPerfReport Report").Output);
+
+            Assert.Contains(HostText.L("JaldaTec: đã tắt đo thời gian."), Run("_RIPerfReport Off").Output);
+            Assert.False(Perf.Enabled);
+        }
+        finally { Perf.SetEnabledAll(was); }
     }
 
     [Fact]

@@ -5,11 +5,15 @@ namespace JaldaTec.Tools.Sample;
 // Test data for the loader and the host: one tool per DLL (see the csproj files).
 
 #if SAMPLE_HELLO
-/// <summary>JaldaTec.Tools.SampleHello.dll: a single-command tool.</summary>
+/// <summary>JaldaTec.Tools.SampleHello.dll: a single-command tool that times its run.</summary>
 public sealed class HelloTool : IModuleTool
 {
     public string? CommandName => "RISampleHello";
-    public ModuleResult Run(IModuleContext context) => ModuleResult.Ok("Hello " + context.Platform);
+    public ModuleResult Run(IModuleContext context)
+    {
+        using (JaldaTec.Kernel.Diagnostics.Perf.Scope("sample.hello"))
+            return ModuleResult.Ok("Hello " + context.Platform);
+    }
 }
 #elif SAMPLE_PICK
 /// <summary>JaldaTec.Tools.SamplePick.dll: a tool that needs curves selected, in model documents.</summary>

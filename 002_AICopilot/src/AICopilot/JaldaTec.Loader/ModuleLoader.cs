@@ -62,22 +62,21 @@ namespace JaldaTec.Loader
 
         /// <summary>
         /// Context riêng (gỡ được) của một module. JaldaTec.Contracts là đúng bản host đang dùng, để kiểu của
-        /// module ép được sang contracts; JaldaTec.Kernel nạp một bản riêng từ file của host (xem Perf);
-        /// mọi assembly khác để context mặc định lo (trả null).
+        /// module ép được sang contracts; JaldaTec.Kernel cũng là bản của host (Perf giữ một mục điều khiển
+        /// cho mỗi tên assembly); mọi assembly khác để context mặc định lo (trả null).
         /// </summary>
         private sealed class ModuleContext : AssemblyLoadContext
         {
             private const string KernelName = "JaldaTec.Kernel";
             private static readonly Assembly Contracts = typeof(IModuleTool).Assembly;
-            private static readonly string KernelPath = Path.Combine(
-                Path.GetDirectoryName(typeof(ModuleLoader).Assembly.Location) ?? AppContext.BaseDirectory, KernelName + ".dll");
+            private static readonly AssemblyLoadContext Host = GetLoadContext(typeof(ModuleLoader).Assembly) ?? Default;
 
             public ModuleContext(string name) : base(name, isCollectible: true) { }
 
             protected override Assembly? Load(AssemblyName name)
             {
                 if (name.Name == Contracts.GetName().Name) return Contracts;
-                if (name.Name == KernelName && File.Exists(KernelPath)) return LoadFromAssemblyPath(KernelPath);
+                if (name.Name == KernelName) return Host.LoadFromAssemblyName(name);
                 return null;
             }
         }

@@ -252,7 +252,7 @@ internal static class ModuleCommands
 
     private static void Register(IReadOnlyList<CachedModule> modules, IModuleContext context)
     {
-        foreach (var module in modules)
+        foreach (var module in modules.Where(m => !m.IsExpired))
         {
             var description = MarketSession.Client.Describe(module, context, HostText.Code, true);
             if (description?.Commands is not null) RegisterMarket(module, description.Commands);
