@@ -82,7 +82,7 @@ public static partial class MarketServerApp
         app.MapPost("/api/products/{productId}/reviews", () => Error(403, NoLicence + " Chỉ người có license mới được đánh giá."));
 
         // ---- billing: orders stay unpaid; only MarketState.MarkPaid pays them ----
-        app.MapPost("/api/create-payment", (PaymentBody b, MarketState s) =>
+        app.MapPost("/api/create-payment", (PaymentBody b, HttpRequest req, MarketState s) =>
         {
             lock (s.Gate)
             {
@@ -110,11 +110,23 @@ public static partial class MarketServerApp
                 var transfer = "JT" + order.OrderCode;
                 return Results.Json(new
                 {
-                    orderCode = order.OrderCode, checkoutUrl = (string?)null, amount = order.Amount,
+                    orderCode = order.OrderCode, checkoutUrl = $"{req.Scheme}://{req.Host}/pay/{order.OrderCode}", amount = order.Amount,
                     qrCode = $"JALDATEC-STANDIN|{order.OrderCode}|{order.Amount}|{transfer}",
                     expiresAt = order.ExpiresAt, transferContent = transfer, status = order.Status,
                     hasBankDetails = false, bankName = (string?)null, accountNumber = (string?)null, accountName = (string?)null,
                 });
+            }
+        });
+
+        // The checkout page: shows the order; nothing on it pays (orders stay unpaid).
+        app.MapGet("/pay/{orderCode:long}", (long orderCode, MarketState s) =>
+        {
+            lock (s.Gate)
+            {
+                if (!s.Orders.TryGetValue(orderCode, out var o)) return Error(404, $"Không có đơn {orderCode}.");
+                return Results.Content($"<!DOCTYPE html><html><body><h1>Đơn {orderCode}</h1><p>Số tiền: {o.Amount} VND</p>"
+                    + $"<p>Trạng thái: {o.Status}</p><p>Máy chủ thay thế không nhận thanh toán.</p></body></html>",
+                    "text/html; charset=utf-8");
             }
         });
 
@@ -280,6 +292,7 @@ public static partial class MarketServerApp
     // Answered as the number of the plug-in's ModuleDocumentScope flags (Model 1, Layout 2, Grasshopper 4).
     private static int DocumentScope(string text)
     {
+        if (string.IsNullOrWhiteSpace(text)) return 7;
         if (int.TryParse(text, out var n)) return n;
         var scope = 0;
         foreach (var word in text.Split(new[] { ',', ';', '|', ' ', '+' }, StringSplitOptions.RemoveEmptyEntries))
@@ -287,7 +300,7 @@ public static partial class MarketServerApp
             {
                 "model" => 1, "layout" => 2, "grasshopper" or "gh" => 4, "all" or "any" => 7, _ => 0,
             };
-        return scope == 0 ? 7 : scope;
+        return scope;
     }
 
     // Version order as PayloadStore compares: 1.2.9 < 1.2.10; non-numeric parts compare as text.

@@ -15,7 +15,7 @@ namespace Rhino.DocObjects
         SubD = 262144, Extrusion = 1073741824, AnyObject = 0xFFFFFFFF,
     }
 
-    /// <summary>An object of a document. It holds no geometry, only its kind and the facts set on it.</summary>
+    /// <summary>An object of a document: its kind, the geometry given to it and the facts set on it.</summary>
     public class RhinoObject
     {
         private bool _selected;
@@ -27,8 +27,8 @@ namespace Rhino.DocObjects
         public ObjectAttributes Attributes { get; set; } = new();
         /// <summary>The document it was added to; null before.</summary>
         public RhinoDoc? Document { get; internal set; }
-        /// <summary>Stand-in fact: the object is a closed, planar curve.</summary>
-        public bool IsClosedPlanarCurve { get; set; }
+        /// <summary>Its geometry, when the host or test gave it one.</summary>
+        public Rhino.Geometry.GeometryBase? Geometry { get; init; }
 
         /// <summary>Selects or deselects; returns 1 when selected afterwards, else 0. Only objects in a document can be selected.</summary>
         public int Select(bool on)

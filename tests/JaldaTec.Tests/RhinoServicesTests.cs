@@ -2,6 +2,7 @@ using JaldaTec.Contracts;
 using JaldaTec.Host.Rhino;
 using Rhino;
 using Rhino.DocObjects;
+using Rhino.Geometry;
 using Xunit;
 
 namespace JaldaTec.Tests;
@@ -15,9 +16,9 @@ public class RhinoServicesTests : IDisposable
 
     public void Dispose() => RhinoDoc.ActiveDoc = _previous;
 
-    private static void Add(RhinoDoc doc, ObjectType type, bool selected = false, bool closedPlanar = false)
+    private static void Add(RhinoDoc doc, ObjectType type, bool selected = false, Curve? curve = null)
     {
-        var o = new RhinoObject(type) { IsClosedPlanarCurve = closedPlanar };
+        var o = new RhinoObject(type) { Geometry = curve };
         doc.Objects.Add(o);
         o.Select(selected);
     }
@@ -33,8 +34,10 @@ public class RhinoServicesTests : IDisposable
         Add(doc, ObjectType.Light, selected: true);
         Add(doc, ObjectType.Mesh);
         Assert.Equal(ModuleSelectionKind.Curve | ModuleSelectionKind.Section | ModuleSelectionKind.Light, _hub.Kinds);
+        Add(doc, ObjectType.Curve, curve: new Curve(closed: true, planar: false));
+        Add(doc, ObjectType.Curve, curve: new Curve(closed: false, planar: true));
         Assert.False(_hub.HasClosedPlanarCurves);
-        Add(doc, ObjectType.Curve, closedPlanar: true);
+        Add(doc, ObjectType.Curve, curve: new Curve(closed: true, planar: true));
         Assert.True(_hub.HasClosedPlanarCurves);
         Assert.Equal("/models/part.3dm", _hub.DocumentPath);
     }

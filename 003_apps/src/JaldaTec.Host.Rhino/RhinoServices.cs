@@ -26,7 +26,7 @@ public sealed class RhinoServiceHub : IModuleServiceHub, ISelectionContext, IMod
         }
     }
 
-    public bool HasClosedPlanarCurves => global::Rhino.RhinoDoc.ActiveDoc?.Objects.Any(o => o.IsClosedPlanarCurve) ?? false;
+    public bool HasClosedPlanarCurves => global::Rhino.RhinoDoc.ActiveDoc?.Objects.Any(o => o.Geometry is global::Rhino.Geometry.Curve curve && curve.IsClosed && curve.IsPlanar()) ?? false;
     public bool HasSurfaces => global::Rhino.RhinoDoc.ActiveDoc?.Objects.Any(o => (o.ObjectType & SurfaceTypes) != 0) ?? false;
     public string? DocumentPath => global::Rhino.RhinoDoc.ActiveDoc?.Path;
 }
