@@ -7,7 +7,7 @@ using Rhino.Commands;
 using Rhino.Runtime;
 
 var plugIn = new JaldaTecPlugIn();
-var result = PlugInHost.LoadPlugIn(plugIn, new Command[] { new RIRunCommand(), new JaldaTecCommand(), new RIPerfReportCommand() }, out var error);
+var result = PlugInHost.LoadPlugIn(plugIn, new Command[] { new RIRunCommand(), new JaldaTecCommand(), new RIPerfReportCommand(), new RILanguageCommand() }, out var error);
 Console.WriteLine("JaldaTec load: " + result + (string.IsNullOrEmpty(error) ? "" : " — " + error));
 while (Console.ReadLine() is { } line)
     if (line.Trim().Length > 0) RhinoApp.RunScript(line, true);

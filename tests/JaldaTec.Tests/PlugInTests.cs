@@ -28,7 +28,7 @@ public class PlugInTests
     });
 
     private static readonly Lazy<LoadReturnCode> Load = new(() =>
-        PlugInHost.LoadPlugIn(new JaldaTecPlugIn(), new Command[] { new RIRunCommand(), new JaldaTecCommand(), new RIPerfReportCommand() }, out _));
+        PlugInHost.LoadPlugIn(new JaldaTecPlugIn(), new Command[] { new RIRunCommand(), new JaldaTecCommand(), new RIPerfReportCommand(), new RILanguageCommand() }, out _));
 
     public PlugInTests(MarketServerFixture server)
     {
@@ -115,6 +115,25 @@ public class PlugInTests
             Assert.False(Perf.Enabled);
         }
         finally { Perf.SetEnabledAll(was); }
+    }
+
+    [Fact]
+    public void LanguageCommandSwitchesTheInterfaceLanguage()
+    {
+        var chosen = MarketSession.Prefs.Language;
+        try
+        {
+            Run("_RILanguage ja");
+            Assert.Equal(("ja", "完了"), (HostText.Code, HostText.L("Xong")));
+            Assert.Contains("interface language: English.", Run("_RILanguage en").Output);
+            Assert.Equal(("en", "Done"), (HostText.Code, HostText.L("Xong")));
+        }
+        finally
+        {
+            MarketSession.Prefs.Language = chosen;
+            MarketSession.PrefsStore.Save(MarketSession.Prefs);
+            HostText.Invalidate();
+        }
     }
 
     [Fact]

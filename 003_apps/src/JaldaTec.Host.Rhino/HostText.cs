@@ -7,7 +7,8 @@ using JaldaTec.Kernel.Ui;
 namespace JaldaTec.Host.Rhino;
 
 /// <summary>
-/// Chuỗi giao diện của host theo ngôn ngữ hiển thị của Windows (<see cref="CommandCatalog.FromLcid"/>).
+/// Chuỗi giao diện của host theo ngôn ngữ chọn bằng RILanguage (<see cref="PanelPrefs.Language"/>), chưa chọn thì
+/// theo ngôn ngữ hiển thị của Windows (<see cref="CommandCatalog.FromLcid"/>).
 /// Bảng dịch là file dữ liệu <c>Resources/HostText.json</c>: chuỗi tiếng Việt → [tiếng Anh, tiếng Nhật].
 /// Thiếu tiếng Nhật thì dùng tiếng Anh, thiếu tiếng Anh thì giữ tiếng Việt.
 /// </summary>
@@ -48,7 +49,8 @@ public static class HostText
 
     private static UiLanguage ReadLanguage()
     {
-        var language = CommandCatalog.FromLcid(CultureInfo.CurrentUICulture.LCID);
+        var chosen = MarketSession.Prefs.Language;
+        var language = chosen is null ? CommandCatalog.FromLcid(CultureInfo.CurrentUICulture.LCID) : CommandCatalog.Parse(chosen);
         FabLang.Current = FabLang.Parse(language.ToString());
         return language;
     }

@@ -1,11 +1,13 @@
 namespace JaldaTec.Host.Rhino;
 
-/// <summary>Tuỳ chọn bảng: chế độ gọn, lệnh yêu thích, lệnh gần đây, nhóm đang thu gọn.</summary>
+/// <summary>Tuỳ chọn bảng: chế độ gọn, lệnh yêu thích, lệnh gần đây, nhóm đang thu gọn, ngôn ngữ giao diện.</summary>
 public sealed class PanelPrefs
 {
     private const int RecentLimit = 10;
 
     public bool Compact { get; set; }
+    /// <summary>Mã ngôn ngữ chọn bằng RILanguage ("vi", "en", "ja"); null = theo ngôn ngữ hiển thị của Windows.</summary>
+    public string? Language { get; set; }
     public List<string> Favorites { get; set; } = new();
     public List<string> Recent { get; set; } = new();
     public List<string> Collapsed { get; set; } = new();
