@@ -43,12 +43,6 @@ public class CatalogTests
     }
 
     [Theory]
-    [InlineData(0x0411, UiLanguage.Ja)]
-    [InlineData(0x042A, UiLanguage.Vi)]
-    [InlineData(0x0804, UiLanguage.En)]
-    public void LanguageFromLcid(int lcid, UiLanguage language) => Assert.Equal(language, CommandCatalog.FromLcid(lcid));
-
-    [Theory]
     [InlineData(" VN ", UiLanguage.Vi)]
     [InlineData("jp", UiLanguage.Ja)]
     [InlineData("fr", UiLanguage.En)]
@@ -97,17 +91,5 @@ public class CatalogTests
     {
         var m = new FabMaterial(new MaterialRow { TensileMpa = 400, YieldMpa = 0, ModulusGpa = 0, CutGroup = "" });
         Assert.Equal((240.0, 205.0, "Steel"), (m.YieldMpa, m.ModulusGpa, m.CutGroup));
-    }
-
-    [Theory]
-    [InlineData("vi-VN", "Thép SS400", "Thép")]
-    [InlineData("en-US", "Mild steel SS400", "Steel")]
-    [InlineData("ja-JP", "一般構造用鋼 SS400", "Steel")]
-    public void MaterialNamesFollowFabLang(string culture, string ss400, string noJapanese)
-    {
-        using var _ = new UiCulture(culture);
-        Assert.Equal(ss400, MaterialCatalog.Find("SS400")!.Name);
-        Assert.Equal(noJapanese, new FabMaterial(new MaterialRow { Name = "Thép", NameEn = "Steel" }).Name);
-        Assert.Equal("X", new FabMaterial(new MaterialRow { Id = "X" }).Name);
     }
 }

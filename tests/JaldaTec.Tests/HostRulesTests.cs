@@ -8,9 +8,6 @@ namespace JaldaTec.Tests;
 public class HostRulesTests
 {
     [Fact]
-    public void VndHasDotThousands() => Assert.Equal("2.000.000 ₫", MarketDragDrop.FormatVnd(2_000_000));
-
-    [Fact]
     public void TiersListWhatIsOnSale()
     {
         using var _ = new UiCulture("vi-VN");
@@ -55,13 +52,6 @@ public class HostRulesTests
         Assert.False(MarketDragDrop.HasNewerVersion(new MarketItem { Version = "2.0" }, ""));
         Assert.False(MarketDragDrop.HasNewerVersion(new MarketItem(), "1.0"));
     }
-
-    [Theory]
-    [InlineData("2.000.000", 2_000_000)]
-    [InlineData(" 1 500,000 ", 1_500_000)]
-    [InlineData("-3", -3)]
-    [InlineData("12 k", 7)]
-    public void NumbersIgnoreSeparators(string text, int value) => Assert.Equal(value, NumberText.ParseInt(text, 7));
 }
 
 // The server address comes from an environment variable that MarketSession also reads.

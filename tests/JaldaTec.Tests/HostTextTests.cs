@@ -41,10 +41,6 @@ public class HostTextTests
     [InlineData("en-US", "Xong", "Done")]
     [InlineData("ja-JP", "Xong", "完了")]
     [InlineData("ja-JP", "Chuỗi chưa dịch", "Chuỗi chưa dịch")]
-    // One string of each part: the host, the loader and the market (their UiText.L is routed to HostText.L by OnLoad).
-    [InlineData("en-US", "Chưa có module nào — mở Cửa hàng để bắt đầu.", "No modules yet — open the Store to get started.")]
-    [InlineData("en-US", "Module lỗi: ", "Module error: ")]
-    [InlineData("en-US", "Chưa có cache module — cần kết nối mạng lần đầu.", "No module cache yet — a network connection is needed the first time.")]
     public void TableTranslatesAndUnknownStaysVietnamese(string culture, string vi, string shown)
     {
         using var _ = new UiCulture(culture);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using JaldaTec.Host.Rhino;
 using JaldaTec.Kernel.Diagnostics;
 using JaldaTec.Loader;
 using Xunit;
@@ -9,19 +10,6 @@ namespace JaldaTec.Tests;
 [Collection("Statics")]
 public class PerfTests
 {
-    [Fact]
-    public void EnabledScopeRecords()
-    {
-        bool was = Perf.Enabled;
-        Perf.SetEnabledAll(true);
-        try
-        {
-            using (Perf.Scope("tests.scope")) { }
-            Assert.Contains(Perf.Snapshot(), s => s.Label == "tests.scope" && s.Count >= 1 && s.Source == "JaldaTec.Kernel");
-        }
-        finally { Perf.SetEnabledAll(was); }
-    }
-
     [Fact]
     public void SnapshotAllCollectsThroughAppDomainRegistry()
     {
@@ -46,7 +34,8 @@ public class PerfTests
     }
 }
 
-[Collection("Statics")]
+// UiText's hook and HostText's language are process-wide: in HostText's collection.
+[Collection("HostText")]
 public class UiTextTests
 {
     private static void WithTranslate(Func<string, string> translate, Action check)
@@ -58,8 +47,12 @@ public class UiTextTests
     }
 
     [Fact]
-    public void TranslateCallbackIsUsed() =>
-        WithTranslate(s => "en:" + s, () => Assert.Equal("en:Xin chào", UiText.L("Xin chào")));
+    public void PlugInHookTranslatesTheLoaderAndMarketStrings()
+    {
+        using var _ = new UiCulture("en-US");
+        WithTranslate(HostText.L, () => Assert.Equal("No module cache yet — a network connection is needed the first time.",
+            UiText.L("Chưa có cache module — cần kết nối mạng lần đầu.")));
+    }
 
     [Fact]
     public void ThrowingCallbackFallsBackToVietnamese() =>

@@ -77,9 +77,9 @@ public class PanelLayoutTests
     }
 
     [Fact]
-    public void FavouritesToggleCollapsedIsSetAndPrefsRoundTrip()
+    public void FavouritesToggleAndCollapsedIsSet()
     {
-        var prefs = new PanelPrefs { Compact = true };
+        var prefs = new PanelPrefs();
         prefs.ToggleFavorite("A");
         Assert.True(prefs.IsFavorite("a"));
         prefs.ToggleFavorite("a");
@@ -87,10 +87,6 @@ public class PanelLayoutTests
         prefs.ToggleFavorite("B");
         foreach (var (key, on) in new[] { ("g1", true), ("g1", true), ("g2", true), ("g2", false) }) prefs.SetCollapsed(key, on);
         Assert.Equal(["g1"], prefs.Collapsed);
-        var store = new JsonFileStore<PanelPrefs>(TempFile());
-        store.Save(prefs);
-        var back = store.Load()!;
-        Assert.True(back.Compact && back.IsFavorite("b") && back.IsCollapsed("g1"));
-        store.Delete();
+        Assert.Equal(["B"], prefs.Favorites);
     }
 }

@@ -77,6 +77,27 @@ public sealed class PayloadStoreTests(MarketServerFixture server) : IDisposable
         Assert.Equal("pinned", Read(Store().EnsurePinned(_id, "2.0.0", sha.ToUpperInvariant(), null, default)));
     }
 
+    /// <summary>Hands on every answer but a download's, which arrives damaged.</summary>
+    private sealed class DamagedDownload() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            var response = await base.SendAsync(request, cancel);
+            if (request.RequestUri!.AbsolutePath.EndsWith("/download")) response.Content = new ByteArrayContent(new byte[64]);
+            return response;
+        }
+    }
+
+    [Fact]
+    public void LatestDownloadNotMatchingItsHashIsRefused()
+    {
+        Serve("1.0.0", "one");
+        var store = new PayloadStore(_root, server.Url, () => new HttpClient(new DamagedDownload()));
+        Assert.Equal("Gói tải về không khớp mã băm — có thể hỏng đường truyền. Hãy thử lại.", store.Ensure(_id, null, default).Error);
+        Assert.Empty(Directory.GetFiles(_root, "*.part"));
+        Assert.False(store.IsReady(_id));
+    }
+
     [Fact]
     public void EntryLeadingOutsideTheFolderIsRefused()
     {

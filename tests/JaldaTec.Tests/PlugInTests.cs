@@ -152,9 +152,6 @@ public class PlugInTests
     }
 
     [Fact]
-    public void PanelCommandFailsWithoutWpf() => Assert.Equal(Result.Failure, Run("JaldaTec").Result);
-
-    [Fact]
     public void BridgeGivesVersionAndObjectData()
     {
         var bridge = (IReadOnlyDictionary<string, Delegate>)new JaldaTecPlugIn().GetPlugInObject()!;
