@@ -96,6 +96,10 @@ public sealed class PayloadStoreTests(MarketServerFixture server) : IDisposable
         Assert.Equal("Gói tải về không khớp mã băm — có thể hỏng đường truyền. Hãy thử lại.", store.Ensure(_id, null, default).Error);
         Assert.Empty(Directory.GetFiles(_root, "*.part"));
         Assert.False(store.IsReady(_id));
+
+        Store().Ensure(_id, null, default);
+        Serve("1.0.1", "two");                                   // a damaged newer version leaves the installed one in use
+        Assert.Equal("one", Read(store.Ensure(_id, null, default)));
     }
 
     [Fact]

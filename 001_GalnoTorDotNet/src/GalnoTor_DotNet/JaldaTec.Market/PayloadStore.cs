@@ -51,7 +51,7 @@ namespace JaldaTec.Market
 
                 // Có bản mới: thử tải, thất bại thì KHÔNG cản — vẫn dùng bản đang có. Thà cũ nhưng chạy được
                 // còn hơn để một sự cố máy chủ làm tính năng phụ thuộc nó chết theo.
-                try { return Download(payloadId, progress, cancel); }
+                try { var fresh = Download(payloadId, progress, cancel); return fresh.Success ? fresh : PayloadResult.Ready(installed); }
                 catch (OperationCanceledException) { throw; }
                 catch { return PayloadResult.Ready(installed); }
             }
@@ -225,7 +225,7 @@ namespace JaldaTec.Market
                 response.EnsureSuccessStatusCode();
                 using var input = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult();
                 using var output = new FileStream(zip, FileMode.Create, FileAccess.Write);
-                input.CopyTo(output, 81920);
+                input.CopyToAsync(output, 81920, cancel).GetAwaiter().GetResult();
             }
 
             if (!string.Equals(Sha256(zip), expected, StringComparison.OrdinalIgnoreCase))
