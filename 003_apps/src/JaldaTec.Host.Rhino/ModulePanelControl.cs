@@ -409,6 +409,9 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
             return;
         }
         FillPinnedTab();
+        if (_pinnedTab.Content != null) return;
+        ModuleTabs.Items.Remove(_pinnedTab);
+        _pinnedTab = null;
     }
 
     private void FillPinnedTab()

@@ -211,8 +211,7 @@ namespace JaldaTec.Host.Rhino
                     .ConfigureAwait(true);
                 _reviewStatus.Text = ack;
                 _reviewStatus.Foreground = FabDesign.Now("RI.Success");
-                var data = await MarketSession.Client.GetReviewsAsync(_item.Id).ConfigureAwait(true);
-                RenderReviews(data);
+                await LoadReviewsAsync().ConfigureAwait(true);
             }
             catch (Exception ex)
             {

@@ -228,7 +228,7 @@ internal static class ModuleCommands
             }
             refresh = _online;
         }
-        if (refresh.Wait(MarketWait))
+        if (Task.WaitAny(new Task[] { refresh }, MarketWait) == 0)
         {
             if (refresh.Status == TaskStatus.RanToCompletion) Register(refresh.Result, context);
             else JaldaTecLog.Warn("Tra lệnh module của chợ lỗi: " + refresh.Exception?.GetBaseException().Message);

@@ -175,8 +175,8 @@ namespace JaldaTec.Host.Rhino
                 PricePerpetual = NumberText.ParseInt(PricePerpetualBox.Text, 0),
             };
 
-            // Price = giá dương rẻ nhất trong giá năm / vĩnh viễn (không có thì 0)
-            var prices = new[] { request.PriceYear, request.PricePerpetual };
+            // Price = giá dương rẻ nhất trong giá năm / vĩnh viễn đang bật (không có thì 0)
+            var prices = new[] { request.YearEnabled ? request.PriceYear : 0, request.PerpetualEnabled ? request.PricePerpetual : 0 };
             var cheapest = prices.Where(v => v > 0).DefaultIfEmpty(0).Min();
             request.Price = cheapest.ToString(System.Globalization.CultureInfo.InvariantCulture);
 

@@ -85,11 +85,11 @@ internal static class PackageVersionCleanup
                 "-File",
                 script,
                 "-RhinoProcessId",
-                Process.GetCurrentProcess().Id.ToString(),
+                Environment.ProcessId.ToString(),
                 "-KeepDirectory",
                 keepDirectory,
             }
-        });
+        })?.Dispose();
     }
 
     private static bool IsJaldaTecPackageRoot(DirectoryInfo? root)
