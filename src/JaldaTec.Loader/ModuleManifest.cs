@@ -38,7 +38,7 @@ namespace JaldaTec.Loader
         {
             if (d is null) throw new System.ArgumentNullException(nameof(d));
             ModuleLoader.ModuleRequirements req = d.Requirements ?? new ModuleLoader.ModuleRequirements();
-            var m = new ModuleManifest
+            return new ModuleManifest
             {
                 Sha256       = (sha256 ?? "").ToLowerInvariant(),
                 Language     = ModuleManifestStore.NormalizeLanguage(language),
@@ -65,7 +65,6 @@ namespace JaldaTec.Loader
                 HasPanel       = d.HasPanel,
                 PanelTabName   = d.PanelTabName ?? "",
             };
-            return m;
         }
 
         /// <summary>Khôi phục <see cref="ModuleLoader.ModuleDescription"/> KHÔNG có Instance, đánh dấu
@@ -79,7 +78,7 @@ namespace JaldaTec.Loader
                 Model       = Model,
                 CommandName = CommandName,
             };
-            var d = new ModuleLoader.ModuleDescription
+            return new ModuleLoader.ModuleDescription
             {
                 Requirements = req,
                 Commands     = !IsMultiCommand ? null : new ModuleLoader.ModuleCommandSet
@@ -103,7 +102,6 @@ namespace JaldaTec.Loader
                 PanelTabName = PanelTabName ?? "",
                 FromManifest = true,
             };
-            return d;
         }
 
         internal static readonly JsonSerializerOptions Json = new JsonSerializerOptions { WriteIndented = false };

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,7 +9,7 @@ namespace JaldaTec.Loader
 {
     /// <summary>
     /// Cache mô tả module (manifest) cho mỗi DLL, lưu thành file <c>{sha256}.{language}.json</c>
-    /// trong một thư mục (mặc định <c>%LocalAppData%\RITool\Manifest</c>).
+    /// trong một thư mục (mặc định <c>%LocalAppData%\JaldaTec\Manifest</c>).
     /// </summary>
     public sealed class ModuleManifestStore
     {
@@ -20,7 +19,7 @@ namespace JaldaTec.Loader
             Directory = directory ?? throw new ArgumentNullException(nameof(directory));
         }
 
-        /// <summary>Mặc định: <c>%LocalAppData%\RITool\Manifest</c>.</summary>
+        /// <summary>Mặc định: <c>%LocalAppData%\JaldaTec\Manifest</c>.</summary>
         public static string DefaultDirectory => System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JaldaTec", "Manifest");
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -531,8 +530,7 @@ namespace JaldaTec.Market
             if (module == null || context == null || !_cache.BlobExists(module.File)) return false;
             try
             {
-                ModuleLoader.ModuleDescription d;
-                d = _loader.TryDescribeLoaded(module.Sha256, context, out var loaded)
+                ModuleLoader.ModuleDescription d = _loader.TryDescribeLoaded(module.Sha256, context, out var loaded)
                     ? loaded
                     : _loader.Describe(Blob(module), module.Key, module.Iv, module.Sha256, context);
                 return Remember(module, language, d);

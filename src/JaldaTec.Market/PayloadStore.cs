@@ -169,9 +169,9 @@ namespace JaldaTec.Market
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancel);
                 linked.CancelAfter(TimeSpan.FromSeconds(ProbeSeconds));
                 var url = _server + "/api/payloads/" + Uri.EscapeDataString(payloadId) + "/latest";
-                using var json = http.GetAsync(url, linked.Token).GetAwaiter().GetResult();
-                if (!json.IsSuccessStatusCode) return null;
-                var body = json.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                using var response = http.GetAsync(url, linked.Token).GetAwaiter().GetResult();
+                if (!response.IsSuccessStatusCode) return null;
+                var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 using var doc = JsonDocument.Parse(body);
                 var latest = doc.RootElement.GetProperty("version").GetString() ?? "";
                 if (!SafeSegment(latest)) return null;
@@ -276,10 +276,10 @@ namespace JaldaTec.Market
         /// bản đang chạy trong tiến trình không bị đổi dưới chân.</summary>
         private string? InstalledDirectory(string payloadId)
         {
-            var base_ = Path.Combine(_root, payloadId);
-            if (!Directory.Exists(base_)) return null;
+            var payloadDir = Path.Combine(_root, payloadId);
+            if (!Directory.Exists(payloadDir)) return null;
             string? best = null;
-            foreach (var dir in Directory.GetDirectories(base_))
+            foreach (var dir in Directory.GetDirectories(payloadDir))
             {
                 if (dir.EndsWith(".part", StringComparison.OrdinalIgnoreCase)) continue;
                 if (Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Length == 0) continue;
