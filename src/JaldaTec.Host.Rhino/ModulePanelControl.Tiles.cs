@@ -18,18 +18,18 @@ public partial class ModulePanelControl
     {
         var tiles = new List<UIElement>();
         var description = Describe(module);
-        var set = description?.Commands;
-        if (set != null)
+        var commandSet = description?.Commands;
+        if (commandSet != null)
         {
-            ModuleCommands.RegisterMarket(module, set);
-            var shown = set.Commands.Where(Shown).ToList();
-            if (_layout != null && _layout.IsGroupedByCommand(module.Name) && HasCommandGroups(set))
+            ModuleCommands.RegisterMarket(module, commandSet);
+            var shown = commandSet.Commands.Where(Shown).ToList();
+            if (_layout != null && _layout.IsGroupedByCommand(module.Name) && HasCommandGroups(commandSet))
             {
                 foreach (var group in shown.GroupBy(c => (c.Group ?? "").Trim()))
                 {
                     var wrap = new WrapPanel();
                     foreach (var command in group)
-                        wrap.Children.Add(CommandTileOf(module, command, set));
+                        wrap.Children.Add(CommandTileOf(module, command, commandSet));
                     var cluster = new StackPanel { Margin = new Thickness(0, 2, 8, 2) };
                     cluster.Children.Add(FabDesign.Themed(new TextBlock
                     {
@@ -44,7 +44,7 @@ public partial class ModulePanelControl
             else
             {
                 foreach (var command in shown)
-                    tiles.Add(CommandTileOf(module, command, set));
+                    tiles.Add(CommandTileOf(module, command, commandSet));
             }
             return tiles;
         }
@@ -61,8 +61,8 @@ public partial class ModulePanelControl
         return tiles;
     }
 
-    private FrameworkElement CommandTileOf(CachedModule module, ModuleCommand command, ModuleLoader.ModuleCommandSet set) =>
+    private FrameworkElement CommandTileOf(CachedModule module, ModuleCommand command, ModuleLoader.ModuleCommandSet commandSet) =>
         MakeTile(module, command.Id, string.IsNullOrWhiteSpace(command.Label) ? command.Id : command.Label, command.Tooltip,
             command.SupportedDocuments, command.RequiredSelection, command.RequiredModel,
-            command.IconPng, ModuleCommands.NameOf(command), set);
+            command.IconPng, ModuleCommands.NameOf(command), commandSet);
 }

@@ -18,7 +18,7 @@ namespace JaldaTec.Host.Rhino;
 /// chữ, sắp xếp theo tab và nhóm; ô bị khoá khi chưa chạy được trên tài liệu hiện tại.
 /// </summary>
 [System.Runtime.InteropServices.Guid("2E7B9D14-5A38-42C6-8F71-0D3E6A9C4B25")]
-public partial class ModulePanelControl : System.Windows.Controls.UserControl
+public partial class ModulePanelControl : UserControl
 {
     /// <summary>Một lệnh có thể tìm và chạy từ bảng.</summary>
     private sealed class PanelCommand
@@ -28,7 +28,7 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
         public string Label = "";
         public string Tooltip = "";
         public string Module = "";              // nguồn hiển thị
-        public System.Windows.Media.ImageSource? Icon;
+        public ImageSource? Icon;
         public Action Run = () => { };
         public string[] Texts = Array.Empty<string>();   // mọi chuỗi dùng khi tìm kiếm
     }
@@ -83,8 +83,8 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
     public ModulePanelControl()
     {
         InitializeComponent();
-        global::JaldaTec.Fab.Ui.FabDesign.Attach(this);
-        RefreshButton.Content = global::JaldaTec.Fab.Ui.FabDesign.Icon("\uE72C", 13, "RI.OnAccent");
+        FabDesign.Attach(this);
+        RefreshButton.Content = FabDesign.Icon("\uE72C", 13, "RI.OnAccent");
         try { _verticalTabHeaders = JaldaTecConfig.VerticalTabHeaders; } catch { }
         InitSearch();
         ApplyTexts();
@@ -283,7 +283,7 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
     }
 
     private List<PanelCommand> Find(string query) =>
-        CommandSearch.Find<PanelCommand>(_commands.Values, c => c.Name ?? c.Label, c => c.Texts, query, 40);
+        CommandSearch.Find(_commands.Values, c => c.Name ?? c.Label, c => c.Texts, query, 40);
 
     private void RunSearch(string query)
     {
@@ -426,7 +426,7 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
                 if (_commands.TryGetValue(k, out var command))
                     wrap.Children.Add(CommandTile(command));
             if (wrap.Children.Count > 0)
-                stack.Children.Add(DevGroupBox(title, wrap, key));
+                stack.Children.Add(CommandGroupBox(title, wrap, key));
         }
 
         Group("pin|favorites", HostText.L("Yêu thích"), _prefs.Favorites);
@@ -1073,7 +1073,7 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
                                     ModuleLoader.RunLoadedCommand(multi, id, MarketSession.Context);
                             }));
                         }
-                        stack.Children.Add(DevGroupBox(group.Key.Length > 0 ? group.Key : name, wrap, "dev|" + name + "|" + group.Key));
+                        stack.Children.Add(CommandGroupBox(group.Key.Length > 0 ? group.Key : name, wrap, "dev|" + name + "|" + group.Key));
                     }
                 }
                 else
@@ -1089,7 +1089,7 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
                         }
                         ModuleLoader.RunLoadedTool(tool, MarketSession.Context);
                     }));
-                    stack.Children.Add(DevGroupBox(name, wrap, "dev|" + name));
+                    stack.Children.Add(CommandGroupBox(name, wrap, "dev|" + name));
                 }
 
                 var tabName = commandSet != null && !string.IsNullOrWhiteSpace(commandSet.TabName) ? commandSet.TabName : name;
@@ -1150,7 +1150,7 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
         return button;
     }
 
-    private Border DevGroupBox(string title, WrapPanel wrap, string key)
+    private Border CommandGroupBox(string title, WrapPanel wrap, string key)
     {
         var expander = FabDesign.Themed(new Expander
         {
@@ -1179,9 +1179,8 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
         {
             if (_layout?.IsHidden(module.Name) ?? false) continue;
 
-            ModuleLoader.ModulePanel? built = null;
             string? tabName;
-            if (MarketSession.Client.TryPanelBuilt(module, out built))
+            if (MarketSession.Client.TryPanelBuilt(module, out var built))
             {
                 if (built == null) continue;
                 tabName = built.TabName;
@@ -1638,11 +1637,11 @@ public partial class ModulePanelControl : System.Windows.Controls.UserControl
 
     private static string? WhyBlocked(TileEntry tile, ModuleDocumentScope active, ISelectionContext selection, IModelCapabilities model)
     {
-        if (active == 0)
+        if (active == ModuleDocumentScope.None)
             return HostText.L("Chưa mở tài liệu nào.");
         if ((tile.Documents & active) == 0)
             return HostText.L("Chỉ chạy trong: ") + DocumentScopeMetadata.Display(tile.Documents);
-        if (tile.RequiredSelection != 0 && (selection.Kinds & tile.RequiredSelection) == 0)
+        if (tile.RequiredSelection != ModuleSelectionKind.None && (selection.Kinds & tile.RequiredSelection) == 0)
             return HostText.L("Cần chọn trước: ") + SelectionKindMap.Display(tile.RequiredSelection);
         if ((tile.RequiredModel & ModuleModelRequirement.ClosedPlanarCurves) != 0 && !model.HasClosedPlanarCurves)
             return HostText.L("Tài liệu chưa có đường cong phẳng khép kín.");
