@@ -12,7 +12,7 @@ using JaldaTec.Market;
 
 namespace JaldaTec.Host.Rhino
 {
-    using Fab = global::JaldaTec.Fab.Ui.FabDesign;
+    using Fab = JaldaTec.Fab.Ui.FabDesign;
 
     /// <summary>
     /// Cửa sổ của chủ sàn: đăng nhập bằng mật khẩu admin, rồi mã hoá + đăng module lên chợ.
@@ -66,7 +66,7 @@ namespace JaldaTec.Host.Rhino
                 LoginButton.Content = HostText.L("Đã đăng nhập");
                 StatusText.Text = HostText.L("Đã đăng nhập. Điền form rồi bấm «Mã hoá và đăng lên chợ».");
 
-                PrefillPublisher();
+                PrefillCategory();
                 await ReloadModulesAsync().ConfigureAwait(true);
             }
             catch (Exception ex)
@@ -80,7 +80,7 @@ namespace JaldaTec.Host.Rhino
             }
         }
 
-        private void PrefillPublisher()
+        private void PrefillCategory()
         {
             if (string.IsNullOrWhiteSpace(CategoryBox.Text))
                 CategoryBox.Text = "Công cụ";
@@ -263,8 +263,7 @@ namespace JaldaTec.Host.Rhino
             if (id.Length == 0) { StatusText.Text = HostText.L("Chưa chọn module nào."); return; }
             try
             {
-                var message = await MarketSession.Client.RestoreModuleAsync(id).ConfigureAwait(true);
-                StatusText.Text = message;
+                StatusText.Text = await MarketSession.Client.RestoreModuleAsync(id).ConfigureAwait(true);
                 await ReloadModulesAsync().ConfigureAwait(true);
             }
             catch (Exception ex) { StatusText.Text = HostText.L("Lỗi: ") + ex.Message; }
@@ -338,12 +337,12 @@ namespace JaldaTec.Host.Rhino
         {
             try
             {
-                var message = await MarketSession.Client.SetPayOsConfigAsync(AdminUser, _password,
+                var reply = await MarketSession.Client.SetPayOsConfigAsync(AdminUser, _password,
                     ClientIdBox.Text.Trim(), ApiKeyBox.Text.Trim(), ChecksumKeyBox.Text.Trim()).ConfigureAwait(true);
                 ClientIdBox.Clear();
                 ApiKeyBox.Clear();
                 ChecksumKeyBox.Clear();
-                StatusText.Text = message.Message;
+                StatusText.Text = reply.Message;
             }
             catch (Exception ex) { StatusText.Text = HostText.L("Lỗi: ") + ex.Message; }
         }

@@ -34,9 +34,9 @@ namespace JaldaTec.Host.Rhino
         private ModuleDetailWindow(MarketItem item, string installedVersion)
         {
             InitializeComponent();
-            JaldaTec.Fab.Ui.FabDesign.Attach(this);
+            FabDesign.Attach(this);
             _item = item;
-            Title = JaldaTec.Host.Rhino.HostText.L("Thông tin module — ") + item.Name;
+            Title = HostText.L("Thông tin module — ") + item.Name;
             Fill(installedVersion);
         }
 
@@ -70,7 +70,7 @@ namespace JaldaTec.Host.Rhino
             Section(HostText.L("Đánh giá"));
             if (_item.Licensed)
             {
-                var stars = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 6) };
+                var stars = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 6) };
                 for (var i = 1; i <= 5; i++)
                 {
                     var value = i;
@@ -81,10 +81,10 @@ namespace JaldaTec.Host.Rhino
                         Width = 34,
                         Height = 32,
                         Padding = new Thickness(0),
-                        Background = System.Windows.Media.Brushes.Transparent,
+                        Background = Brushes.Transparent,
                         BorderThickness = new Thickness(0),
                         Foreground = FabDesign.Now("RI.Warning"),
-                        Cursor = System.Windows.Input.Cursors.Hand,
+                        Cursor = Cursors.Hand,
                         ToolTip = value + " sao",
                     };
                     star.Click += (_, _) => SetStars(value);
@@ -104,8 +104,8 @@ namespace JaldaTec.Host.Rhino
                 Body.Children.Add(_commentBox);
                 var send = new Button
                 {
-                    Content = JaldaTec.Host.Rhino.HostText.L("Gửi đánh giá"), Padding = new Thickness(14, 6, 14, 6),
-                    Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+                    Content = HostText.L("Gửi đánh giá"), Padding = new Thickness(14, 6, 14, 6),
+                    Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Left,
                 };
                 send.Click += SendReview_Click;
                 Body.Children.Add(send);
@@ -146,7 +146,7 @@ namespace JaldaTec.Host.Rhino
             }
             catch (Exception ex)
             {
-                _reviewList?.Children.Add(Note(JaldaTec.Host.Rhino.HostText.L("Không tải được đánh giá: ") + ex.Message, false));
+                _reviewList?.Children.Add(Note(HostText.L("Không tải được đánh giá: ") + ex.Message, false));
             }
         }
 
@@ -156,12 +156,12 @@ namespace JaldaTec.Host.Rhino
             _reviewList.Children.Clear();
             if (data.Count == 0 || data.Reviews == null)
             {
-                _reviewList.Children.Add(Note(JaldaTec.Host.Rhino.HostText.L("Chưa có đánh giá nào."), false));
+                _reviewList.Children.Add(Note(HostText.L("Chưa có đánh giá nào."), false));
                 return;
             }
             _reviewList.Children.Add(new TextBlock
             {
-                Text = string.Format(JaldaTec.Host.Rhino.HostText.L("{0:0.0} ★ · {1} đánh giá"), data.Average, data.Count),
+                Text = string.Format(HostText.L("{0:0.0} ★ · {1} đánh giá"), data.Average, data.Count),
                 FontWeight = FontWeights.SemiBold,
                 Margin = new Thickness(0, 0, 0, 6),
             });
@@ -198,7 +198,7 @@ namespace JaldaTec.Host.Rhino
             if (_reviewStatus == null || _commentBox == null) return;
             if (_myStars < 1)
             {
-                _reviewStatus.Text = JaldaTec.Host.Rhino.HostText.L("Chọn số sao trước khi gửi.");
+                _reviewStatus.Text = HostText.L("Chọn số sao trước khi gửi.");
                 _reviewStatus.Foreground = FabDesign.Now("RI.Danger");
                 return;
             }
@@ -226,96 +226,96 @@ namespace JaldaTec.Host.Rhino
             // "giá 2.000.000 (thường 3.000.000)" — giá nhỏ trong ngoặc, không xoá mờ, chỉ khi có sale.
             string WithBefore(int now, int before) =>
                 _item.ShowSale && before > now
-                    ? string.Format(JaldaTec.Host.Rhino.HostText.L("{0} (thường {1})"), MarketDragDrop.FormatVnd(now), MarketDragDrop.FormatVnd(before))
+                    ? string.Format(HostText.L("{0} (thường {1})"), MarketDragDrop.FormatVnd(now), MarketDragDrop.FormatVnd(before))
                     : MarketDragDrop.FormatVnd(now);
 
             if (_item.IsFree)
             {
-                Section(JaldaTec.Host.Rhino.HostText.L("Giá"));
+                Section(HostText.L("Giá"));
                 Body.Children.Add(Note(_item.Licensed
-                    ? JaldaTec.Host.Rhino.HostText.L("Module miễn phí, bạn đã nhận rồi.")
-                    : JaldaTec.Host.Rhino.HostText.L("Module miễn phí — bấm 'Nhận miễn phí' ở ô ngoài cửa hàng.")));
+                    ? HostText.L("Module miễn phí, bạn đã nhận rồi.")
+                    : HostText.L("Module miễn phí — bấm 'Nhận miễn phí' ở ô ngoài cửa hàng.")));
                 return;
             }
 
             if (_item.Discontinued)
             {
-                Section(JaldaTec.Host.Rhino.HostText.L("Gói bán"));
+                Section(HostText.L("Gói bán"));
                 Body.Children.Add(Note(_item.Licensed
-                    ? JaldaTec.Host.Rhino.HostText.L("Module này đã NGỪNG BÁN. Quyền dùng của bạn vẫn còn — tải và chạy bình thường, chỉ là sẽ không có bản cập nhật mới.")
-                    : JaldaTec.Host.Rhino.HostText.L("Module này đã NGỪNG BÁN nên không mua được nữa."), alarm: true));
+                    ? HostText.L("Module này đã NGỪNG BÁN. Quyền dùng của bạn vẫn còn — tải và chạy bình thường, chỉ là sẽ không có bản cập nhật mới.")
+                    : HostText.L("Module này đã NGỪNG BÁN nên không mua được nữa."), alarm: true));
                 return;
             }
 
-            Section(_item.Licensed ? JaldaTec.Host.Rhino.HostText.L("Đổi gói / gia hạn") : JaldaTec.Host.Rhino.HostText.L("Chọn gói"));
+            Section(_item.Licensed ? HostText.L("Đổi gói / gia hạn") : HostText.L("Chọn gói"));
 
             if (!_item.HasAnyTier)
             {
-                Body.Children.Add(Note(JaldaTec.Host.Rhino.HostText.L("Tác giả chưa mở bán gói nào cho module này."), alarm: true));
+                Body.Children.Add(Note(HostText.L("Tác giả chưa mở bán gói nào cho module này."), alarm: true));
                 return;
             }
 
             if (_item.TrialEnabled)
             {
                 Body.Children.Add(TierButton(
-                    string.Format(JaldaTec.Host.Rhino.HostText.L("Dùng thử {0} ngày"), _item.TrialDays),
-                    _item.TrialUsed ? JaldaTec.Host.Rhino.HostText.L("Máy này đã dùng thử rồi") : JaldaTec.Host.Rhino.HostText.L("Miễn phí, mỗi máy một lần"),
-                    new PurchaseTier { Label = JaldaTec.Host.Rhino.HostText.L("Dùng thử"), Amount = 0, DurationDays = _item.TrialDays, IsTrial = true },
+                    string.Format(HostText.L("Dùng thử {0} ngày"), _item.TrialDays),
+                    _item.TrialUsed ? HostText.L("Máy này đã dùng thử rồi") : HostText.L("Miễn phí, mỗi máy một lần"),
+                    new PurchaseTier { Label = HostText.L("Dùng thử"), Amount = 0, DurationDays = _item.TrialDays, IsTrial = true },
                     enabled: !_item.TrialUsed && !_item.Licensed));
             }
             if (_item.YearEnabled)
             {
                 Body.Children.Add(TierButton(
-                    string.Format(JaldaTec.Host.Rhino.HostText.L("Theo năm — {0}"), WithBefore(_item.PriceYear, _item.PriceYearBefore)),
-                    JaldaTec.Host.Rhino.HostText.L("Dùng trong 365 ngày, hết hạn thì gia hạn"),
-                    new PurchaseTier { Label = JaldaTec.Host.Rhino.HostText.L("Theo năm"), Amount = _item.PriceYear, DurationDays = 365 },
+                    string.Format(HostText.L("Theo năm — {0}"), WithBefore(_item.PriceYear, _item.PriceYearBefore)),
+                    HostText.L("Dùng trong 365 ngày, hết hạn thì gia hạn"),
+                    new PurchaseTier { Label = HostText.L("Theo năm"), Amount = _item.PriceYear, DurationDays = 365 },
                     enabled: _item.PriceYear > 0));
             }
             if (_item.PerpetualEnabled)
             {
                 Body.Children.Add(TierButton(
-                    string.Format(JaldaTec.Host.Rhino.HostText.L("Vĩnh viễn — {0}"), WithBefore(_item.PricePerpetual, _item.PricePerpetualBefore)),
-                    JaldaTec.Host.Rhino.HostText.L("Mua một lần, không hết hạn"),
-                    new PurchaseTier { Label = JaldaTec.Host.Rhino.HostText.L("Vĩnh viễn"), Amount = _item.PricePerpetual, DurationDays = 0 },
+                    string.Format(HostText.L("Vĩnh viễn — {0}"), WithBefore(_item.PricePerpetual, _item.PricePerpetualBefore)),
+                    HostText.L("Mua một lần, không hết hạn"),
+                    new PurchaseTier { Label = HostText.L("Vĩnh viễn"), Amount = _item.PricePerpetual, DurationDays = 0 },
                     enabled: _item.PricePerpetual > 0));
             }
 
             if (_item.Licensed && _item.DaysLeft.HasValue)
             {
                 Body.Children.Add(Note(_item.ExpiresAt.HasValue
-                    ? string.Format(JaldaTec.Host.Rhino.HostText.L("Quyền dùng hiện tại còn {0} ngày, hết hạn ngày {1:dd/MM/yyyy}. Mua gói mới sẽ cộng tiếp vào quyền đang có."), _item.DaysLeft.Value, _item.ExpiresAt.Value.ToLocalTime())
-                    : string.Format(JaldaTec.Host.Rhino.HostText.L("Quyền dùng hiện tại còn {0} ngày. Mua gói mới sẽ cộng tiếp vào quyền đang có."), _item.DaysLeft.Value)));
+                    ? string.Format(HostText.L("Quyền dùng hiện tại còn {0} ngày, hết hạn ngày {1:dd/MM/yyyy}. Mua gói mới sẽ cộng tiếp vào quyền đang có."), _item.DaysLeft.Value, _item.ExpiresAt.Value.ToLocalTime())
+                    : string.Format(HostText.L("Quyền dùng hiện tại còn {0} ngày. Mua gói mới sẽ cộng tiếp vào quyền đang có."), _item.DaysLeft.Value)));
             }
         }
 
         /// <summary>Liên hệ: đủ bộ người mua cần hỏi tác giả nếu có trục trặc.</summary>
         private void BuildAuthor()
         {
-            Section(JaldaTec.Host.Rhino.HostText.L("Tác giả & hỗ trợ"));
+            Section(HostText.L("Tác giả & hỗ trợ"));
             var author = FirstNonEmpty(_item.Author, _item.Publisher, _item.SellerName, "NGUYEN VAN AN");
             var owner = FirstNonEmpty(_item.Publisher, _item.Author, "NGUYEN VAN AN");
             var email = FirstNonEmpty(_item.EffectiveEmail, "LIENHE@PUBLISHER.EXAMPLE");
             var phone = FirstNonEmpty(_item.SupportPhone, "0900000000");
             var grid = Table();
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Tác giả"), author);
-            if (!string.Equals(owner, author, StringComparison.OrdinalIgnoreCase)) Add(grid, JaldaTec.Host.Rhino.HostText.L("Chủ sở hữu"), owner);
+            Add(grid, HostText.L("Tác giả"), author);
+            if (!string.Equals(owner, author, StringComparison.OrdinalIgnoreCase)) Add(grid, HostText.L("Chủ sở hữu"), owner);
             Add(grid, "Email", email);
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Điện thoại / Zalo"), phone);
+            Add(grid, HostText.L("Điện thoại / Zalo"), phone);
             if (!string.IsNullOrWhiteSpace(_item.Website)) Add(grid, "Website", _item.Website.Trim());
             Body.Children.Add(grid);
             if (string.IsNullOrWhiteSpace(_item.Author) && string.IsNullOrWhiteSpace(_item.Publisher)
                 && string.IsNullOrWhiteSpace(_item.EffectiveEmail) && string.IsNullOrWhiteSpace(_item.SupportPhone))
             {
-                Body.Children.Add(Note(JaldaTec.Host.Rhino.HostText.L("Module này chưa khai báo liên hệ riêng — đang hiện thông tin của nhà phát hành JaldaTec.")));
+                Body.Children.Add(Note(HostText.L("Module này chưa khai báo liên hệ riêng — đang hiện thông tin của nhà phát hành JaldaTec.")));
             }
         }
 
         /// <summary>Phần viết tay trên chợ: yêu cầu, cách dùng, giới hạn. Bỏ qua mục trống.</summary>
         private void BuildUsage()
         {
-            AddParagraph(JaldaTec.Host.Rhino.HostText.L("Yêu cầu để chạy được"), _item.Requirements);
-            AddParagraph(JaldaTec.Host.Rhino.HostText.L("Hướng dẫn dùng"), _item.Usage);
-            AddParagraph(JaldaTec.Host.Rhino.HostText.L("Giới hạn đã biết"), _item.Limitations, alarm: true);
+            AddParagraph(HostText.L("Yêu cầu để chạy được"), _item.Requirements);
+            AddParagraph(HostText.L("Hướng dẫn dùng"), _item.Usage);
+            AddParagraph(HostText.L("Giới hạn đã biết"), _item.Limitations, alarm: true);
         }
 
         private void AddParagraph(string title, string text, bool alarm = false)
@@ -344,16 +344,16 @@ namespace JaldaTec.Host.Rhino
         /// </summary>
         private void BuildVersion(string installedVersion)
         {
-            Section(JaldaTec.Host.Rhino.HostText.L("Phiên bản"));
+            Section(HostText.L("Phiên bản"));
             var grid = Table();
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Bản trên chợ"), string.IsNullOrWhiteSpace(_item.Version) ? "—" : _item.Version);
+            Add(grid, HostText.L("Bản trên chợ"), string.IsNullOrWhiteSpace(_item.Version) ? "—" : _item.Version);
             // Ngày ra lấy theo bản đang là mới nhất; module chưa có bộ phiên bản thì lấy ngày cập nhật.
             var latest = _item.Versions?.FirstOrDefault(v => v.IsCurrent);
             var shownDate = latest?.CreatedAt ?? _item.UpdatedAt;
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Ra lúc"), WhenText(shownDate));
+            Add(grid, HostText.L("Ra lúc"), WhenText(shownDate));
             var behind = MarketDragDrop.HasNewerVersion(_item, installedVersion);
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Bản máy đang dùng"),
-                string.IsNullOrWhiteSpace(installedVersion) ? JaldaTec.Host.Rhino.HostText.L("chưa cài") : installedVersion, alarm: behind);
+            Add(grid, HostText.L("Bản máy đang dùng"),
+                string.IsNullOrWhiteSpace(installedVersion) ? HostText.L("chưa cài") : installedVersion, alarm: behind);
             Body.Children.Add(grid);
 
             BuildVersionPicker();
@@ -362,7 +362,7 @@ namespace JaldaTec.Host.Rhino
             {
                 Body.Children.Add(new TextBlock
                 {
-                    Text = JaldaTec.Host.Rhino.HostText.L("Bản mới sửa gì"), Foreground = FabDesign.Now("RI.TextMuted"), Margin = new Thickness(0, 8, 0, 3),
+                    Text = HostText.L("Bản mới sửa gì"), Foreground = FabDesign.Now("RI.TextMuted"), Margin = new Thickness(0, 8, 0, 3),
                 });
                 Body.Children.Add(new Border
                 {
@@ -382,14 +382,14 @@ namespace JaldaTec.Host.Rhino
         private ComboBox _picker;
         private TextBlock _pickerNote;
         private static string AutoLabel =>
-            JaldaTec.Host.Rhino.HostText.L("Tự động — luôn bản mới nhất");
+            HostText.L("Tự động — luôn bản mới nhất");
 
         private void BuildVersionPicker()
         {
             if (!_item.HasVersionChoice) return; // bản đầu, chưa có lịch sử để hiện
             Body.Children.Add(new TextBlock
             {
-                Text = JaldaTec.Host.Rhino.HostText.L("Dùng bản nào"), Foreground = FabDesign.Now("RI.TextMuted"),
+                Text = HostText.L("Dùng bản nào"), Foreground = FabDesign.Now("RI.TextMuted"),
                 Margin = new Thickness(0, 10, 0, 3),
             });
             _picker = new ComboBox { Margin = new Thickness(0, 0, 0, 4) };
@@ -436,17 +436,17 @@ namespace JaldaTec.Host.Rhino
             var index = _picker.SelectedIndex;
             if (index <= 0)
             {
-                _pickerNote.Text = JaldaTec.Host.Rhino.HostText.L("Luôn lấy bản mới nhất trên chợ.");
+                _pickerNote.Text = HostText.L("Luôn lấy bản mới nhất trên chợ.");
                 _pickerNote.Foreground = FabDesign.Now("RI.TextMuted");
                 return;
             }
             var pinned = _item.Versions[index - 1];
-            var when = pinned.CreatedAt.HasValue ? string.Format(JaldaTec.Host.Rhino.HostText.L("  (ra {0})"), WhenText(pinned.CreatedAt)) : "";
+            var when = pinned.CreatedAt.HasValue ? string.Format(HostText.L("  (ra {0})"), WhenText(pinned.CreatedAt)) : "";
             _pickerNote.Text = (pinned.IsCurrent
-                ? JaldaTec.Host.Rhino.HostText.L("Đang ghim đúng bản mới nhất — có bản mới hơn sẽ KHÔNG tự cập nhật.")
-                : JaldaTec.Host.Rhino.HostText.L("Đang ghim bản cũ. Bản mới ra cũng không tự cập nhật, cho tới khi bạn đổi lại.") + when
-                  + (string.IsNullOrWhiteSpace(pinned.ReleaseNotes) ? "" : JaldaTec.Host.Rhino.HostText.L("\nBản này: ") + pinned.ReleaseNotes))
-                + JaldaTec.Host.Rhino.HostText.L("\nGhim có hiệu lực tới khi đóng Rhino.");
+                ? HostText.L("Đang ghim đúng bản mới nhất — có bản mới hơn sẽ KHÔNG tự cập nhật.")
+                : HostText.L("Đang ghim bản cũ. Bản mới ra cũng không tự cập nhật, cho tới khi bạn đổi lại.") + when
+                  + (string.IsNullOrWhiteSpace(pinned.ReleaseNotes) ? "" : HostText.L("\nBản này: ") + pinned.ReleaseNotes))
+                + HostText.L("\nGhim có hiệu lực tới khi đóng Rhino.");
             _pickerNote.Foreground = FabDesign.Now("RI.Warning");
         }
 
@@ -457,27 +457,27 @@ namespace JaldaTec.Host.Rhino
             var local = DateTime.SpecifyKind(utc.Value, DateTimeKind.Utc).ToLocalTime();
             var span = DateTime.Now - local;
             string ago;
-            if (span.TotalSeconds < 60) ago = JaldaTec.Host.Rhino.HostText.L("vừa xong");
-            else if (span.TotalMinutes < 60) ago = string.Format(JaldaTec.Host.Rhino.HostText.L("{0} phút trước"), (int)span.TotalMinutes);
-            else if (span.TotalHours < 24) ago = string.Format(JaldaTec.Host.Rhino.HostText.L("{0} giờ trước"), (int)span.TotalHours);
-            else if (span.TotalDays < 30) ago = string.Format(JaldaTec.Host.Rhino.HostText.L("{0} ngày trước"), (int)span.TotalDays);
-            else if (span.TotalDays < 365) ago = string.Format(JaldaTec.Host.Rhino.HostText.L("{0} tháng trước"), (int)(span.TotalDays / 30)); // ~30 ngày/tháng
-            else ago = string.Format(JaldaTec.Host.Rhino.HostText.L("{0} năm trước"), (int)(span.TotalDays / 365));
+            if (span.TotalSeconds < 60) ago = HostText.L("vừa xong");
+            else if (span.TotalMinutes < 60) ago = string.Format(HostText.L("{0} phút trước"), (int)span.TotalMinutes);
+            else if (span.TotalHours < 24) ago = string.Format(HostText.L("{0} giờ trước"), (int)span.TotalHours);
+            else if (span.TotalDays < 30) ago = string.Format(HostText.L("{0} ngày trước"), (int)span.TotalDays);
+            else if (span.TotalDays < 365) ago = string.Format(HostText.L("{0} tháng trước"), (int)(span.TotalDays / 30)); // ~30 ngày/tháng
+            else ago = string.Format(HostText.L("{0} năm trước"), (int)(span.TotalDays / 365));
             return span.TotalSeconds < 0 ? local.ToString("dd/MM/yyyy HH:mm") : $"{local:dd/MM/yyyy HH:mm}  ({ago})";
         }
 
         private void BuildTechnical()
         {
-            Section(JaldaTec.Host.Rhino.HostText.L("Kỹ thuật"));
+            Section(HostText.L("Kỹ thuật"));
             var grid = Table();
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Mã module"), _item.Id);
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Dùng được với"), DocumentScopeMetadata.Display(_item.SupportedDocuments));
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Dung lượng"), _item.Size > 0 ? (_item.Size / 1024.0).ToString("N0", CultureInfo.InvariantCulture) + " KB" : "—");
-            if (!string.IsNullOrWhiteSpace(_item.Category)) Add(grid, JaldaTec.Host.Rhino.HostText.L("Phân loại"), _item.Category.Trim());
-            if (_item.UpdatedAt.HasValue) Add(grid, JaldaTec.Host.Rhino.HostText.L("Cập nhật"), _item.UpdatedAt.Value.ToLocalTime().ToString("dd/MM/yyyy"));
-            if (!string.IsNullOrWhiteSpace(_item.Keywords)) Add(grid, JaldaTec.Host.Rhino.HostText.L("Từ khoá"), _item.Keywords.Trim());
+            Add(grid, HostText.L("Mã module"), _item.Id);
+            Add(grid, HostText.L("Dùng được với"), DocumentScopeMetadata.Display(_item.SupportedDocuments));
+            Add(grid, HostText.L("Dung lượng"), _item.Size > 0 ? (_item.Size / 1024.0).ToString("N0", CultureInfo.InvariantCulture) + " KB" : "—");
+            if (!string.IsNullOrWhiteSpace(_item.Category)) Add(grid, HostText.L("Phân loại"), _item.Category.Trim());
+            if (_item.UpdatedAt.HasValue) Add(grid, HostText.L("Cập nhật"), _item.UpdatedAt.Value.ToLocalTime().ToString("dd/MM/yyyy"));
+            if (!string.IsNullOrWhiteSpace(_item.Keywords)) Add(grid, HostText.L("Từ khoá"), _item.Keywords.Trim());
             var where = string.Join(" / ", new[] { _item.TabName, _item.GroupPath, _item.ButtonName }.Where(s => !string.IsNullOrWhiteSpace(s)));
-            Add(grid, JaldaTec.Host.Rhino.HostText.L("Chỗ đặt nút"), string.IsNullOrWhiteSpace(where) ? "—" : where);
+            Add(grid, HostText.L("Chỗ đặt nút"), string.IsNullOrWhiteSpace(where) ? "—" : where);
             Body.Children.Add(grid);
         }
 
@@ -530,7 +530,7 @@ namespace JaldaTec.Host.Rhino
                 IsEnabled = enabled,
                 Padding = new Thickness(12, 8, 12, 8),
                 Margin = new Thickness(0, 0, 0, 6),
-                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
                 Background = FabDesign.Now("RI.Surface"),
                 BorderBrush = FabDesign.Now("RI.Accent"),
                 BorderThickness = new Thickness(1),
@@ -557,7 +557,7 @@ namespace JaldaTec.Host.Rhino
             catch (Exception exception)
             {
                 JaldaTec.Loader.JaldaTecLog.Error("Mở trang chi tiết module lỗi.", exception);
-                JaldaTec.Fab.Ui.FabDesign.Message(owner, JaldaTec.Host.Rhino.HostText.L("Không mở được trang chi tiết: ") + exception.Message,
+                FabDesign.Message(owner, HostText.L("Không mở được trang chi tiết: ") + exception.Message,
                     "JaldaTec", MessageBoxButton.OK, MessageBoxImage.Error);
                 return null;
             }

@@ -78,7 +78,7 @@ public partial class PaymentWindow : Window
     }
 
     /// <summary>
-    /// Tier 2 purchase flow. Shows the payment window, polls for the payment, and
+    /// Purchase flow for a paid tier. Shows the payment window, polls for the payment, and
     /// returns only after the matching module was activated.
     /// </summary>
     internal static async Task<bool> ShowForAsync(Window owner, MarketClient client,
@@ -467,8 +467,7 @@ public partial class PaymentWindow : Window
             try { await Task.Delay(saidExpired ? 10_000 : 3_000, _cts.Token); }
             catch (OperationCanceledException) { return; }
 
-            // Re-read the current order every round; a new order gets the full
-            // window again.
+            // Re-read the current order every round.
             long current = _orderCode;
             if (current != watching)
             {

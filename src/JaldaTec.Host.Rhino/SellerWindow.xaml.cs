@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using JaldaTec.Fab.Ui;
-using JaldaTec.Kernel.Diagnostics;
 using JaldaTec.Loader;
 using JaldaTec.Market;
 
@@ -19,7 +18,7 @@ public partial class SellerWindow : Window
     public SellerWindow()
     {
         InitializeComponent();
-        JaldaTec.Fab.Ui.FabDesign.Attach(this);
+        FabDesign.Attach(this);
         // Gan cua so chu la cua so Rhino.
         RhinoWindows.SetRhinoOwner(this);
     }
@@ -76,7 +75,7 @@ public partial class SellerWindow : Window
             string message = await MarketSession.Client.SellerRegisterAsync(
                 user, email, pass, "", "", "");
             StatusText.Text = message;
-            JaldaTec.Fab.Ui.FabDesign.Message(this, message, "JaldaTec", MessageBoxButton.OK, MessageBoxImage.Information);
+            FabDesign.Message(this, message, "JaldaTec", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex) { StatusText.Text = ex.Message; }
     }
@@ -223,7 +222,7 @@ public partial class SellerWindow : Window
         SellerModuleRow? selected = SelectedModule;
         if (selected is null) { StatusText.Text = HostText.L("Chưa chọn module nào."); return; }
         // Hoi xac nhan truoc khi ngung ban.
-        bool confirmed = JaldaTec.Fab.Ui.FabDesign.Message(this,
+        bool confirmed = FabDesign.Message(this,
             string.Format(HostText.L("Ngừng bán «{0}»?\n\nModule sẽ ẩn với khách chưa mua. Khách đã mua vẫn tải và sử dụng được."), selected.Name),
             HostText.L("JaldaTec — Ngừng bán"), MessageBoxButton.YesNo, MessageBoxImage.Question)
             == MessageBoxResult.Yes;
