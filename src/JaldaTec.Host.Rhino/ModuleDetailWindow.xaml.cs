@@ -49,7 +49,7 @@ namespace JaldaTec.Host.Rhino
             }
 
             NameText.Text = string.IsNullOrWhiteSpace(_item.Name) ? _item.ButtonName : _item.Name;
-            OwnText.Text = MarketDragDrop.DescribeOwnership(_item);
+            OwnText.Text = MarketItemText.DescribeOwnership(_item);
             OwnText.Foreground = _item.Licensed ? FabDesign.Now("RI.Success") : _item.Expired ? FabDesign.Now("RI.Danger") : FabDesign.Now("RI.TextMuted");
             DescText.Text = string.IsNullOrWhiteSpace(_item.Description)
                 ? HostText.L("(Tác giả chưa viết mô tả)")
@@ -226,8 +226,8 @@ namespace JaldaTec.Host.Rhino
             // "giá 2.000.000 (thường 3.000.000)" — giá nhỏ trong ngoặc, không xoá mờ, chỉ khi có sale.
             string WithBefore(int now, int before) =>
                 _item.ShowSale && before > now
-                    ? string.Format(HostText.L("{0} (thường {1})"), MarketDragDrop.FormatVnd(now), MarketDragDrop.FormatVnd(before))
-                    : MarketDragDrop.FormatVnd(now);
+                    ? string.Format(HostText.L("{0} (thường {1})"), MarketItemText.FormatVnd(now), MarketItemText.FormatVnd(before))
+                    : MarketItemText.FormatVnd(now);
 
             if (_item.IsFree)
             {
@@ -351,7 +351,7 @@ namespace JaldaTec.Host.Rhino
             var latest = _item.Versions?.FirstOrDefault(v => v.IsCurrent);
             var shownDate = latest?.CreatedAt ?? _item.UpdatedAt;
             Add(grid, HostText.L("Ra lúc"), WhenText(shownDate));
-            var behind = MarketDragDrop.HasNewerVersion(_item, installedVersion);
+            var behind = MarketItemText.HasNewerVersion(_item, installedVersion);
             Add(grid, HostText.L("Bản máy đang dùng"),
                 string.IsNullOrWhiteSpace(installedVersion) ? HostText.L("chưa cài") : installedVersion, alarm: behind);
             Body.Children.Add(grid);

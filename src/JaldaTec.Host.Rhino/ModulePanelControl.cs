@@ -983,7 +983,7 @@ public partial class ModulePanelControl : UserControl
         {
             if (!item.IsFree)
             {
-                var tiers = MarketDragDrop.DescribeTiers(item);
+                var tiers = MarketItemText.DescribeTiers(item);
                 var question = item.Expired
                     ? string.Format(HostText.L("Quyền dùng '{0}' đã hết hạn.\n\nCác gói đang bán: {1}\n\nMở Cửa hàng để gia hạn?"), item.Name, tiers)
                     : string.Format(HostText.L("'{0}' là module có bản quyền, cần mua trước khi dùng.\n\nCác gói đang bán: {1}\n\nMở Cửa hàng ngay?"), item.Name, tiers);

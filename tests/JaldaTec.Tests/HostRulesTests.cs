@@ -12,12 +12,12 @@ public class HostRulesTests
     {
         using var _ = new UiCulture("vi-VN");
         var item = new MarketItem { TrialEnabled = true, TrialDays = 30, YearEnabled = true, PriceYear = 500_000, PerpetualEnabled = true, PricePerpetual = 2_000_000 };
-        Assert.Equal("dùng thử 30 ngày, 1 năm 500.000 ₫, vĩnh viễn 2.000.000 ₫", MarketDragDrop.DescribeTiers(item));
+        Assert.Equal("dùng thử 30 ngày, 1 năm 500.000 ₫, vĩnh viễn 2.000.000 ₫", MarketItemText.DescribeTiers(item));
         item.TrialUsed = true;
         item.YearEnabled = false;
-        Assert.Equal("vĩnh viễn 2.000.000 ₫", MarketDragDrop.DescribeTiers(item));
+        Assert.Equal("vĩnh viễn 2.000.000 ₫", MarketItemText.DescribeTiers(item));
         item.PerpetualEnabled = false;
-        Assert.Equal("chưa có gói nào", MarketDragDrop.DescribeTiers(item));
+        Assert.Equal("chưa có gói nào", MarketItemText.DescribeTiers(item));
     }
 
     [Theory]
@@ -31,7 +31,7 @@ public class HostRulesTests
         using var _ = new UiCulture("vi-VN");
         var item = new MarketItem { Licensed = licensed, Expired = expired, IsFree = free };
         if (!expired) item.ExpiresAt = new DateTime(2027, 3, 15, 12, 0, 0, DateTimeKind.Utc); // expired rows: no end date
-        Assert.Equal(text, MarketDragDrop.DescribeOwnership(item));
+        Assert.Equal(text, MarketItemText.DescribeOwnership(item));
     }
 
     [Theory]
@@ -43,14 +43,14 @@ public class HostRulesTests
     {
         Assert.Equal(sign, Math.Sign(ModuleVersionText.Compare(left, right)));
         Assert.Equal(-sign, Math.Sign(ModuleVersionText.Compare(right, left)));
-        Assert.Equal(sign > 0, MarketDragDrop.HasNewerVersion(new MarketItem { Version = left }, right));
+        Assert.Equal(sign > 0, MarketItemText.HasNewerVersion(new MarketItem { Version = left }, right));
     }
 
     [Fact]
     public void NoVersionIsNeverNewer()
     {
-        Assert.False(MarketDragDrop.HasNewerVersion(new MarketItem { Version = "2.0" }, ""));
-        Assert.False(MarketDragDrop.HasNewerVersion(new MarketItem(), "1.0"));
+        Assert.False(MarketItemText.HasNewerVersion(new MarketItem { Version = "2.0" }, ""));
+        Assert.False(MarketItemText.HasNewerVersion(new MarketItem(), "1.0"));
     }
 }
 

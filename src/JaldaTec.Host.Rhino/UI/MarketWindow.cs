@@ -139,10 +139,10 @@ public sealed class MarketWindow : Window
         text.Children.Add(FabDesign.Caption(string.IsNullOrWhiteSpace(item.Name) ? item.ButtonName ?? "" : item.Name, 13.5, true, "RI.Text", false));
         if (!string.IsNullOrWhiteSpace(item.Description))
             text.Children.Add(FabDesign.Caption(item.Description, 11.5, false, "RI.TextMuted", true));
-        text.Children.Add(FabDesign.Caption(MarketDragDrop.DescribeOwnership(item), 11.5, true,
+        text.Children.Add(FabDesign.Caption(MarketItemText.DescribeOwnership(item), 11.5, true,
             item.Licensed ? "RI.Success" : item.Expired ? "RI.Danger" : "RI.TextMuted", true));
         if (!item.IsFree)
-            text.Children.Add(FabDesign.Caption(MarketDragDrop.DescribeTiers(item), 11, false, "RI.TextSubtle", true));
+            text.Children.Add(FabDesign.Caption(MarketItemText.DescribeTiers(item), 11, false, "RI.TextSubtle", true));
 
         // Kéo phần thông tin (không phải các nút) thả vào bảng JaldaTec để thêm module.
         var info = new DockPanel { Background = System.Windows.Media.Brushes.Transparent, Cursor = Cursors.SizeAll, ToolTip = HostText.L("Kéo vào bảng JaldaTec để thêm") };

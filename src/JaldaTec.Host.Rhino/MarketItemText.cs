@@ -4,7 +4,7 @@ using JaldaTec.Market;
 namespace JaldaTec.Host.Rhino;
 
 /// <summary>Chữ mô tả một mục của chợ khi kéo/thả và xem chi tiết: gói bán, quyền sở hữu, giá VND, bản mới.</summary>
-public static class MarketDragDrop
+public static class MarketItemText
 {
     /// <summary>Các gói đang bán, vd "dùng thử 30 ngày, 1 năm 500.000 ₫, vĩnh viễn 2.000.000 ₫".</summary>
     public static string DescribeTiers(MarketItem item)
