@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Text.Json;
 using JaldaTec.Fab;
 using JaldaTec.Kernel.Ui;
@@ -8,7 +7,7 @@ namespace JaldaTec.Host.Rhino;
 
 /// <summary>
 /// Chuỗi giao diện của host theo ngôn ngữ chọn bằng RILanguage (<see cref="PanelPrefs.Language"/>), chưa chọn thì
-/// theo ngôn ngữ hiển thị của Windows (<see cref="CommandCatalog.FromLcid"/>).
+/// theo ngôn ngữ hiển thị của Windows (<see cref="CommandCatalog.LanguageFromLcid"/>).
 /// Bảng dịch là file dữ liệu <c>Resources/HostText.json</c>: chuỗi tiếng Việt → [tiếng Anh, tiếng Nhật].
 /// Thiếu tiếng Nhật thì dùng tiếng Anh, thiếu tiếng Anh thì giữ tiếng Việt.
 /// </summary>
@@ -50,7 +49,7 @@ public static class HostText
     private static UiLanguage ReadLanguage()
     {
         var chosen = MarketSession.Prefs.Language;
-        var language = chosen is null ? CommandCatalog.FromLcid(CultureInfo.CurrentUICulture.LCID) : CommandCatalog.Parse(chosen);
+        var language = chosen is null ? CommandCatalog.LanguageFromLcid(CultureInfo.CurrentUICulture.LCID) : CommandCatalog.ParseLanguage(chosen);
         FabLang.Current = FabLang.Parse(language.ToString());
         return language;
     }

@@ -6,7 +6,7 @@ using Rhino.Input;
 namespace JaldaTec.Host.Rhino;
 
 /// <summary>
-/// Ngôn ngữ giao diện: hỏi mã ngôn ngữ (<see cref="CommandCatalog.Parse"/>), lưu vào tuỳ chọn bảng rồi đọc lại
+/// Ngôn ngữ giao diện: hỏi mã ngôn ngữ (<see cref="CommandCatalog.ParseLanguage"/>), lưu vào tuỳ chọn bảng rồi đọc lại
 /// ngôn ngữ; bảng JaldaTec dựng lại nhãn sau lệnh.
 /// </summary>
 public sealed class RILanguageCommand : Command
@@ -18,7 +18,7 @@ public sealed class RILanguageCommand : Command
         var code = HostText.Code;
         var got = RhinoGet.GetString(HostText.L("Ngôn ngữ giao diện (vi/en/ja)"), false, ref code);
         if (got != Result.Success) return got;
-        MarketSession.Prefs.Language = CommandCatalog.Parse(code).ToString().ToLowerInvariant();
+        MarketSession.Prefs.Language = CommandCatalog.ParseLanguage(code).ToString().ToLowerInvariant();
         MarketSession.PrefsStore.Save(MarketSession.Prefs);
         HostText.Invalidate();
         RhinoApp.WriteLine("JaldaTec: " + HostText.T("ngôn ngữ giao diện: Tiếng Việt.", "interface language: English.", "表示言語: 日本語。"));

@@ -47,7 +47,7 @@ public class CatalogTests
     [InlineData("jp", UiLanguage.Ja)]
     [InlineData("fr", UiLanguage.En)]
     [InlineData(null, UiLanguage.En)]
-    public void LanguageFromCode(string? code, UiLanguage language) => Assert.Equal(language, CommandCatalog.Parse(code!));
+    public void LanguageFromCode(string? code, UiLanguage language) => Assert.Equal(language, CommandCatalog.ParseLanguage(code!));
 
     [Theory]
     [InlineData(" jaldatec.tools.SHEETMETAL ", "sheetmetal")]

@@ -857,7 +857,7 @@ public static class CommandCatalog
     /// Language preset from the Windows display language: Japanese → JA,
     /// Vietnamese → VI, everything else → EN.
     /// </summary>
-    public static UiLanguage FromLcid(int lcid) => lcid switch
+    public static UiLanguage LanguageFromLcid(int lcid) => lcid switch
     {
         0x0411 => UiLanguage.Ja, // Japanese
         0x042A => UiLanguage.Vi, // Vietnamese
@@ -865,7 +865,7 @@ public static class CommandCatalog
     };
 
     /// <summary>Parse a language code typed by the user.</summary>
-    public static UiLanguage Parse(string code) => (code ?? "").Trim().ToLowerInvariant() switch
+    public static UiLanguage ParseLanguage(string code) => (code ?? "").Trim().ToLowerInvariant() switch
     {
         "vi" or "vn" or "vietnamese" => UiLanguage.Vi,
         "ja" or "jp" or "japanese" => UiLanguage.Ja,
