@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
@@ -52,7 +51,7 @@ public sealed class JaldaTecPlugIn : PlugIn
             // Kernel remains Rhino-free: the host injects a delegate so timings reach
             // the JaldaTec log without Kernel referencing Rhino.
             Perf.SetSink(JaldaTecLog.Info);
-            Loader.UiText.Translate = HostText.L;
+            UiText.Translate = HostText.L;
             PackageVersionCleanup.Run();
             ContractsCheck.Run();
 

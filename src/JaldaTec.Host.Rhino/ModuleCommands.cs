@@ -5,11 +5,9 @@ using JaldaTec.Contracts;
 using JaldaTec.Loader;
 using JaldaTec.Market;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,7 +17,7 @@ namespace JaldaTec.Host.Rhino;
 
 internal static class ModuleCommands
 {
-    private static readonly Regex CommandName = new("^RI[A-Za-z0-9_]{1,62}$");
+    private static readonly Regex CommandNamePattern = new("^RI[A-Za-z0-9_]{1,62}$");
     private static readonly object Gate = new();
     private static readonly Dictionary<string, Entry> Entries = new(StringComparer.OrdinalIgnoreCase);
     public const string DevModulesVariable = "JALDATEC_DEV_MODULES";
@@ -44,7 +42,7 @@ internal static class ModuleCommands
 
     public static event Action<string> Ran;
 
-    public static bool IsCommandName(string id) => CommandName.IsMatch(id ?? "");
+    public static bool IsCommandName(string id) => CommandNamePattern.IsMatch(id ?? "");
 
     public static string NameOf(ModuleCommand c)
     {
@@ -149,7 +147,7 @@ internal static class ModuleCommands
         }
     }
 
-    public static global::Rhino.Commands.Result Run(string name, bool scripted, IModuleContext context)
+    public static Result Run(string name, bool scripted, IModuleContext context)
     {
         var entry = Find(name);
         if (entry is null)
@@ -160,7 +158,7 @@ internal static class ModuleCommands
         if (entry is null)
         {
             global::Rhino.RhinoApp.WriteLine(string.Format(HostText.L("JaldaTec: không có lệnh module \"{0}\" — module chưa mua / chưa nạp (mở bảng JaldaTec)."), name));
-            return global::Rhino.Commands.Result.Nothing;
+            return Result.Nothing;
         }
         ModuleResult r;
         try
@@ -179,29 +177,29 @@ internal static class ModuleCommands
             else
             {
                 var prepared = EnsureSelection(entry.Selection, entry.Name);
-                if (prepared != global::Rhino.Commands.Result.Success) return prepared;
+                if (prepared != Result.Success) return prepared;
                 r = entry.Local is not null ? ModuleLoader.RunLoadedTool(entry.Local, context) : MarketSession.Client.RunFromCache(entry.Market, context);
             }
         }
-        if (r is null) return global::Rhino.Commands.Result.Success;
+        if (r is null) return Result.Success;
         if (!string.IsNullOrWhiteSpace(r.Message)) global::Rhino.RhinoApp.WriteLine("JaldaTec [" + entry.Module + "]: " + r.Message);
-        if (r.IsCanceled) return global::Rhino.Commands.Result.Cancel;
-        return r.Success ? global::Rhino.Commands.Result.Success : global::Rhino.Commands.Result.Failure;
+        if (r.IsCanceled) return Result.Cancel;
+        return r.Success ? Result.Success : Result.Failure;
     }
 
-    private static global::Rhino.Commands.Result EnsureSelection(ModuleSelectionKind kinds, string name)
+    private static Result EnsureSelection(ModuleSelectionKind kinds, string name)
     {
         var doc = global::Rhino.RhinoDoc.ActiveDoc;
-        if (kinds == ModuleSelectionKind.None || doc is null || doc.Objects.GetSelectedObjects(false, false).Any()) return global::Rhino.Commands.Result.Success;
+        if (kinds == ModuleSelectionKind.None || doc is null || doc.Objects.GetSelectedObjects(false, false).Any()) return Result.Success;
         var get = new GetObject();
         get.SetCommandPrompt(string.Format(HostText.L("Chọn đối tượng cho {0} ({1})"), name, SelectionKindMap.Display(kinds)));
         var filter = SelectionKindMap.ToRhino(kinds);
         if (filter != 0) get.GeometryFilter = (global::Rhino.DocObjects.ObjectType)filter;
         get.GroupSelect = true;
-        if (get.GetMultiple(1, 0) != global::Rhino.Input.GetResult.Object) return get.CommandResult();
+        if (get.GetMultiple(1, 0) != GetResult.Object) return get.CommandResult();
         foreach (var found in get.Objects())
             found.Object()?.Select(true);
-        return global::Rhino.Commands.Result.Success;
+        return Result.Success;
     }
 
     private static Entry Find(string name)
@@ -299,16 +297,16 @@ public sealed class RIRunCommand : Command
 {
     public override string EnglishName => "RIRun";
 
-    protected override global::Rhino.Commands.Result RunCommand(global::Rhino.RhinoDoc doc, RunMode mode)
+    protected override Result RunCommand(global::Rhino.RhinoDoc doc, RunMode mode)
     {
         var name = "";
         var got = RhinoGet.GetString(HostText.L("Lệnh module (vd RIEdgeFlange)"), false, ref name);
-        if (got != global::Rhino.Commands.Result.Success) return got;
+        if (got != Result.Success) return got;
         name = (name ?? "").Trim();
         var scripted = mode == RunMode.Scripted;
-        if (name.StartsWith("-", System.StringComparison.Ordinal)) { scripted = true; name = name.Substring(1); }
-        if (name.StartsWith("_", System.StringComparison.Ordinal)) name = name.Substring(1);
-        if (name.Length == 0) return global::Rhino.Commands.Result.Nothing;
+        if (name.StartsWith("-", StringComparison.Ordinal)) { scripted = true; name = name.Substring(1); }
+        if (name.StartsWith("_", StringComparison.Ordinal)) name = name.Substring(1);
+        if (name.Length == 0) return Result.Nothing;
         return ModuleCommands.Run(name, scripted, MarketSession.Context);
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Http;
-using System.Windows;
 using JaldaTec.Contracts;
 using JaldaTec.Market;
 
@@ -21,7 +19,7 @@ public sealed class RhinoContext : IModuleContext, IDocumentEnvironmentContext
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "JaldaTec", "payloads"),
                 JaldaTecConfig.ServerUrl,
-                (Func<HttpClient>?)null);
+                null);
         }
         catch
         {

@@ -27,8 +27,8 @@ public static class FabLang
     public static FabLanguage Parse(string code)
     {
         string c = (code ?? "").Trim().ToLowerInvariant();
-        if (c.StartsWith("en", System.StringComparison.Ordinal)) return FabLanguage.En;
-        if (c.StartsWith("ja", System.StringComparison.Ordinal) || c.StartsWith("jp", System.StringComparison.Ordinal))
+        if (c.StartsWith("en", StringComparison.Ordinal)) return FabLanguage.En;
+        if (c.StartsWith("ja", StringComparison.Ordinal) || c.StartsWith("jp", StringComparison.Ordinal))
         {
             return FabLanguage.Ja;
         }

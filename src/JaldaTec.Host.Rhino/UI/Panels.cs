@@ -1,12 +1,5 @@
-using Rhino.UI.Controls;
-using JaldaTec.Fab;
-using JaldaTec.Host.Rhino;
-using JaldaTec.Market;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace JaldaTec.Kernel.Ui;
 
@@ -187,7 +180,7 @@ public static class ProductPackages
 
     /// <summary>Vị trí (tab, nhóm) hiển thị của module. Module thuộc gói thì tab là tên gói,
     /// nhóm là tab gốc (nếu khác tên gói) hoặc nhóm gốc; không thuộc gói thì giữ nguyên.</summary>
-    public static System.ValueTuple<string, string> Placement(
+    public static (string, string) Placement(
         string assemblyName, string tabName, string groupPath)
     {
         string tab = (tabName ?? "").Trim();

@@ -13,10 +13,10 @@ internal static class PackageVersionCleanup
     {
         try
         {
-            string? loaderDirectory = Path.GetDirectoryName(typeof(PackageVersionCleanup).Assembly.Location);
-            if (string.IsNullOrWhiteSpace(loaderDirectory)) return;
+            string? pluginDirectory = Path.GetDirectoryName(typeof(PackageVersionCleanup).Assembly.Location);
+            if (string.IsNullOrWhiteSpace(pluginDirectory)) return;
 
-            DirectoryInfo running = new(Path.GetFullPath(loaderDirectory));
+            DirectoryInfo running = new(Path.GetFullPath(pluginDirectory));
             DirectoryInfo? root = running.Parent;
             if (!IsJaldaTecPackageRoot(root) || !TryVersion(running.Name, out Version? runningVersion))
                 return;

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using JaldaTec.Loader;
-using JaldaTec.Market;
 using Rhino;
 
 namespace JaldaTec.Host.Rhino;
